@@ -1,0 +1,139 @@
+using AppKit;
+using Dotmim.Sync;
+using Dotmim.Sync.Enumerations;
+using Foundation;
+using Newtonsoft.Json;
+using DalsaLor.Helpers;
+using System;
+using System.Net;
+using System.Threading.Tasks;
+
+
+namespace DalsaLor
+{
+    public partial class SyncView : NSViewController
+    {
+        private SyncHelper s;
+        private bool _firstSync = false;
+        private string _clientId;
+
+        public SyncView(IntPtr handle) : base(handle)
+        {
+            s = new SyncHelper();    
+        }
+
+        public override void ViewDidAppear()
+        {
+            base.ViewDidAppear();
+
+            this.btnSync.Activated += BtnSync_Activated;
+            this.btnCancel.Activated += BtnCancel_Activated;
+            this.btnLogin.Activated += BtnLogin_Activated;
+
+            if (s.HasSyncSetup())
+            {
+                _firstSync = false;
+                txtClientID.StringValue = "ClientID: " + s.ClientId;
+                _clientId = s.ClientId;
+                pnlLogin.Hidden = true;
+            }
+            else
+            {
+                pnlSync.Hidden = true;
+            }
+        }
+
+        private void BtnLogin_Activated(object sender, EventArgs e)
+        {
+            btnLogin.Enabled = false;
+            DalsaLorAuthenticateResponse loginDetails = Authenticate(txtUsername.StringValue, txtPassword.StringValue);
+   
+            if(loginDetails.message == "success")
+            {
+                string userId = loginDetails.user_id.ToString();
+                _firstSync = true;
+                _clientId = userId;
+                txtClientID.StringValue = "ClientID: " + userId;
+
+                this.pnlLogin.Hidden = true;
+                this.pnlSync.Hidden = false;
+            }
+            else
+            {
+                txtLoginState.StringValue = loginDetails.message_title;
+                btnLogin.Enabled = true;
+            }
+        }
+
+        private void BtnCancel_Activated(object sender, EventArgs e)
+        {
+
+        }
+
+        private async void BtnSync_Activated(object sender, EventArgs e)
+        {
+            if (_firstSync)
+            {
+                s.SetupSync(_clientId);
+                SyncManager.StartAutoSync();
+            }
+            btnSync.Enabled = false;
+            txtSyncStatus.StringValue = _firstSync ? "Starting Initial Sync....." : "Syncing....";
+            _ = Task.Run(async () =>
+            {
+                var result = (await s.Sync());
+                if (result != null && result.syncResult.TotalSyncErrors == 0)
+                {
+                    if (_firstSync)
+                    {
+                        _firstSync = false;
+                        txtSyncStatus.BeginInvokeOnMainThread(() => {
+                            s.UpdateAllRows();
+                            txtSyncStatus.StringValue = "Initial Sync 1 out of 2 complete...";
+                        });
+                        result = (await s.Sync());
+                    }
+                    txtSyncStatus.BeginInvokeOnMainThread(() => {
+                        txtSyncStatus.StringValue = result.ToString();
+                        DataStore.OnStartUp();
+                        ViewController.TriggerRedraw();
+                    });
+                }
+                else
+                {
+                    txtSyncStatus.BeginInvokeOnMainThread(() => {
+                        txtSyncStatus.StringValue = "Sync Failed";
+                    });
+                }
+            });
+        }
+
+        private DalsaLorAuthenticateResponse Authenticate(string username, string password)
+        {
+            using (WebClient client = new WebClient())
+            {
+                var loginDetails = new
+                {
+                    username = username,
+                    password = password
+                };
+                try
+                {
+                    string response = client.UploadString("https://www.sampleportal.example/index.php/home/user_authenticate", JsonConvert.SerializeObject(loginDetails));
+                    return JsonConvert.DeserializeObject<DalsaLorAuthenticateResponse>(response);
+                }
+                catch (Exception e)
+                {
+                    return new DalsaLorAuthenticateResponse() { message = "error", message_title = "Server failed to authenticate" };
+                }
+            }
+        }
+
+        public class DalsaLorAuthenticateResponse
+        {
+            public string message { get; set; }
+            public string message_title { get; set; }
+            public int user_id { get; set; }
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using AppKit;
+using CoreGraphics;
+
+namespace DalsaLor
+{
+    public class CustomerView: NSView
+    {
+        public CustomerView(CGRect rect) : base(rect) { }
+
+        public override void DrawRect(CGRect dirtyRect)
+        {
+            base.DrawRect(dirtyRect);
+        }
+
+        public override bool IsFlipped
+        {
+            get
+            {
+                return true;
+            }
+        }
+    }
+}

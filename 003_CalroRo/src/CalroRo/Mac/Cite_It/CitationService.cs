@@ -1,0 +1,9 @@
+using DalsaLor.Models;
+
+namespace CalroRo.Helpers
+{
+    internal interface ICitationService
+    {
+        string CreateCitation(Content drContent, ReferenceFormats referenceFormats);
+    }
+}

@@ -1,0 +1,9 @@
+using AppKit;
+
+namespace CalroRo.Helpers
+{
+    public interface IOCRHelper
+    {
+        void OCRImage(NSImage image);
+    }
+}

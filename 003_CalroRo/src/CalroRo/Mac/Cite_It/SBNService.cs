@@ -1,0 +1,9 @@
+using CalroRo.Models;
+
+namespace CalroRo.Helpers
+{
+    public interface ISBNService
+    {
+        Book FindByISBN(string isbn);
+    }
+}
