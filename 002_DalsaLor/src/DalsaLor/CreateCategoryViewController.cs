@@ -127,7 +127,7 @@ namespace DalsaLor
                         {
                             ProjectID = NewProject.newId,
                             Name = tempCatDet.f.StringValue,
-                            Colour = tempCatDet.clrColour.Color.NSColorToRGBA().ToHex()
+                            Colour = RGBA.NSColorToRGBA(tempCatDet.clrColour.Color).ToHex()
                         };
                         DataStore.AddCategory(tempCat, new List<Content>(), true);
                     }

@@ -28,7 +28,7 @@ namespace DalsaLor
 			{
 				using (WebClient c = new WebClient())
 				{
-					var okHosts = c.DownloadString("http://ocr-keys.example/ocr/ocr.php?app=key");
+					var okHosts = c.DownloadString(System.Configuration.ConfigurationManager.AppSettings["OCRKeyAddress"] ?? "http://ocr-keys.example/ocr/ocr.php?app=key");
 
 					if (okHosts != "OK" && !okHosts.Contains(" "))
 					{

@@ -1,5 +1,4 @@
 using DalsaLor.Models;
-using CalroRo.Managers;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using DalsaLor.Models;
 
 namespace DalsaLor.Repositories
@@ -37,18 +38,24 @@ namespace DalsaLor.Repositories
             _Context = context;
         }
 
+        public IQueryable<Bookmark> Bookmarks()
+        {
+            return _Context.Bookmarks.AsQueryable();
+        }
+
         public void InsertBookmark(Bookmark bookmark)
         {
+            _Context.Insert(bookmark);
         }
 
         public void UpdateBookmark(Bookmark bookmark)
         {
-
+            _Context.Update(bookmark);
         }
 
         public void DeleteBookmark(Bookmark bookmark)
         {
-
+            _Context.Delete(bookmark);
         }
     }
 }

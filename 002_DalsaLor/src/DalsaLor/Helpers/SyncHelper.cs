@@ -13,7 +13,7 @@ namespace DalsaLor.Helpers
     {
         private bool								HasSetupSync = false;
         private bool                                firstSync = false;
-        private readonly string						_syncApiUrl = "https://sync-host.example/api/sync";
+        private readonly string						_syncApiUrl = System.Configuration.ConfigurationManager.AppSettings["SyncApiUrl"] ?? "https://sync-host.example/api/sync";
         private static readonly ILog                Logger = LogManager.GetLogger(typeof(SyncHelper));
         private static readonly ILog                SyncLogger = LogManager.GetLogger("SyncLogger");
 

@@ -7,7 +7,6 @@ using DalsaLor.Models;
 using System.Data.SqlClient;
 using System.Data.Sql;
 using Newtonsoft.Json;
-using DalsaLor.Library.Enums;
 
 namespace CalroRo.Helpers
 {
@@ -798,7 +797,7 @@ namespace CalroRo.Helpers
                 settings = new Setting
                 {
                     Warning = 1,
-                    OverlayColour = new Library.OverlayColours.RGBA
+                    OverlayColour = new RGBA
                     {
                         R = 1,
                         B = 1,

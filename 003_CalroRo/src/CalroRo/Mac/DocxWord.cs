@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Xml;
 using Xceed.Document.NET;
 using Xceed.Words.NET;
 

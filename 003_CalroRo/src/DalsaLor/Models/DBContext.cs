@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DalsaLor.ExtensionMethods;
 using SQLite;
 using CalroRo.Helpers;
 
@@ -22,6 +21,13 @@ namespace DalsaLor.Models
         public TableQuery<Setting> Settings => db.Table<Setting>();
 
         public TableQuery<Registration> Registrations => db.Table<Registration>();
+
+        public TableQuery<Bookmark> Bookmarks => db.Table<Bookmark>();
+
+        // A row with no mapped columns: sqlite-net 1.11 cannot map object
+        private class AnyRow
+        {
+        }
 
         public IQueryable<T> GetQueriable<T>() where T : new()
         {
@@ -84,7 +90,7 @@ namespace DalsaLor.Models
                 try
                 {
                     // Check if Content Table Exists
-                    if (instance.db.Query<object>("select * from Content").Any())
+                    if (instance.db.Query<AnyRow>("select * from Content").Any())
                     {                        
                         ManualMigration(instance);
                         instance.OnModelCreating();
@@ -94,7 +100,7 @@ namespace DalsaLor.Models
                         try
                         {
                             //Check if Project table exists.
-                            if (instance.db.Query<object>("select * from Project").Count > -1)
+                            if (instance.db.Query<AnyRow>("select * from Project").Count > -1)
                             {                                
                                 ManualMigration(instance);
                                 instance.OnModelCreating();
@@ -161,7 +167,7 @@ namespace DalsaLor.Models
         {
             try
             {
-                context.db.Query<object>("select PublishDate from Content limit 1");
+                context.db.Query<AnyRow>("select PublishDate from Content limit 1");
             }
             catch (Exception)
             {
@@ -170,7 +176,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select Publisher from Content limit 1");
+                context.db.Query<AnyRow>("select Publisher from Content limit 1");
             }
             catch (Exception)
             {
@@ -179,7 +185,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select Edition from Content limit 1");
+                context.db.Query<AnyRow>("select Edition from Content limit 1");
             }
             catch (Exception)
             {
@@ -188,7 +194,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select PlaceOfPublication from Content limit 1");
+                context.db.Query<AnyRow>("select PlaceOfPublication from Content limit 1");
             }
             catch (Exception)
             {
@@ -197,7 +203,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select ContentType from Content limit 1");
+                context.db.Query<AnyRow>("select ContentType from Content limit 1");
             }
             catch (Exception)
             {
@@ -206,7 +212,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select Comments from Content limit 1");
+                context.db.Query<AnyRow>("select Comments from Content limit 1");
             }
             catch (Exception)
             {
@@ -215,7 +221,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select * from Bookmarks limit 1");
+                context.db.Query<AnyRow>("select * from Bookmarks limit 1");
             }
             catch (Exception)
             {
@@ -224,7 +230,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select * from Universities limit 1");
+                context.db.Query<AnyRow>("select * from Universities limit 1");
             }
             catch (Exception)
             {
@@ -233,7 +239,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select * from Projects limit 1");
+                context.db.Query<AnyRow>("select * from Projects limit 1");
             }
             catch (Exception)
             {
@@ -242,7 +248,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select * from Categories limit 1");
+                context.db.Query<AnyRow>("select * from Categories limit 1");
             }
             catch (Exception)
             {
@@ -251,7 +257,7 @@ namespace DalsaLor.Models
 
             try
             {
-                context.db.Query<object>("select * from Settings limit 1");
+                context.db.Query<AnyRow>("select * from Settings limit 1");
             }
             catch (Exception)
             {
@@ -261,7 +267,7 @@ namespace DalsaLor.Models
             //Add Export Comments to Settings
             try
             {
-                context.db.Query<object>("select ExportComments from Settings limit 1");
+                context.db.Query<AnyRow>("select ExportComments from Settings limit 1");
             }
             catch (Exception)
             {
@@ -275,7 +281,7 @@ namespace DalsaLor.Models
             {
                 try
                 {
-                    context.db.Query<object>($"select newId from {table} limit 1");
+                    context.db.Query<AnyRow>($"select newId from {table} limit 1");
                 }
                 catch (Exception)
                 {
@@ -287,7 +293,7 @@ namespace DalsaLor.Models
             // Move to uuid
             try
             {
-                if (context.db.Query<object>("SELECT [sql] FROM [sqlite_master] where name = 'Projects' and sql LIKE '%newId] string primary key%'").Count == 0)
+                if (context.db.Query<AnyRow>("SELECT [sql] FROM [sqlite_master] where name = 'Projects' and sql LIKE '%newId] string primary key%'").Count == 0)
                 {
                     context.db.Execute($"update Projects set Added = datetime(Added / 10000000 - 62135596800, 'unixepoch')");
                     context.db.Execute($"update Content set Added = datetime(Added / 10000000 - 62135596800, 'unixepoch'), PublishDate = datetime(PublishDate / 10000000 - 62135596800, 'unixepoch')");

@@ -17,7 +17,7 @@ namespace CalroRo.Helpers
         {
             Process proc = Process.Start(new ProcessStartInfo
             {
-                FileName = "/usr/bin/osascript",
+                FileName = System.Configuration.ConfigurationManager.AppSettings["OsascriptPath"] ?? "/usr/bin/osascript",
                 Arguments = script,
                 RedirectStandardOutput = redirect,
                 RedirectStandardError = redirect,
@@ -64,6 +64,11 @@ namespace CalroRo.Helpers
         public string GetWindowTitle()
         {
            return RunAppleScript(GET_WINDOW_TITLE, true);
+        }
+
+        public string GetTextFromFocusedControl()
+        {
+            return RunAppleScript(COPY_SELECT_TEXT, true);
         }
 
         public void FlipApp()

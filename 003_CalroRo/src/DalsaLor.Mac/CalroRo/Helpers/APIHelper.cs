@@ -13,7 +13,7 @@ namespace CalroRo.Helpers
         
         private static string _EntryPoint()
         {
-            return "https://www.reference-tool.example"; //Executes live APIs
+            return System.Configuration.ConfigurationManager.AppSettings["APIEntryPoint"] ?? "https://www.reference-tool.example"; //Executes live APIs
         }
 
         public static string FormLegacyURL(string action)

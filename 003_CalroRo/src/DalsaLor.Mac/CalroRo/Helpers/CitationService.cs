@@ -12,7 +12,7 @@ namespace CalroRo.Helpers
     public class BibserverCitationService : ICitationService
     {
         private static readonly ILog _Logger = log4net.LogManager.GetLogger(typeof(BibserverCitationService));
-        private static string _host = "http://bibserver.reference-tool.example:8080";
+        private static string _host = System.Configuration.ConfigurationManager.AppSettings["BibserverHost"] ?? "http://bibserver.reference-tool.example:8080";
         public static string StyleCount;
 
         public static List<CitationStyle> GetStyles(string search = null)

@@ -19,7 +19,7 @@ namespace CalroRo.Helpers
                 using (WebClient webClient = new WebClient())
                 {
                     webClient.Headers.Add("Authorization", _key);
-                    string result = webClient.DownloadString("https://api2.isbndb.com/book/" + ISBN + "?Authorization=" + _key);
+                    string result = webClient.DownloadString((System.Configuration.ConfigurationManager.AppSettings["IsbnDBAddress"] ?? "https://api2.isbndb.com/book/") + ISBN + "?Authorization=" + _key);
 
                     if (result == "" || result == "{}")
                         return null;

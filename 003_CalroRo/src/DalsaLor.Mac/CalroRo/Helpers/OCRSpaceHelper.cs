@@ -14,7 +14,7 @@ namespace CalroRo.Helpers
         public static string OCR_KEY;
 
         private readonly string _key;
-        private const string _url = "https://apipro1.ocr.space/parse/image"; // url of API
+        private static readonly string _url = System.Configuration.ConfigurationManager.AppSettings["OCRSpaceAddress"] ?? "https://apipro1.ocr.space/parse/image"; // url of API
 
         public delegate void OCRCompleteHandder(object sender, string text);
         public event OCRCompleteHandder OnOCRComplete;

@@ -119,7 +119,7 @@ namespace DalsaLor
                 };
                 try
                 {
-                    string response = client.UploadString("https://www.sampleportal.example/index.php/home/user_authenticate", JsonConvert.SerializeObject(loginDetails));
+                    string response = client.UploadString(System.Configuration.ConfigurationManager.AppSettings["SyncPortalAddress"] ?? "https://www.sampleportal.example/index.php/home/user_authenticate", JsonConvert.SerializeObject(loginDetails));
                     return JsonConvert.DeserializeObject<DalsaLorAuthenticateResponse>(response);
                 }
                 catch (Exception e)
