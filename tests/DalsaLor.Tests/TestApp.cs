@@ -23,6 +23,15 @@ namespace DalsaLor.Tests
                 Directory.Delete(dataDir, true);
         }
 
+        public static string Capture(Action action)
+        {
+            var output = new StringWriter();
+            var previous = Console.Out;
+            Console.SetOut(output);
+            try { action(); } finally { Console.SetOut(previous); }
+            return output.ToString();
+        }
+
         public static (int exitCode, string output) Run(string file, string arguments)
         {
             var p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });

@@ -29,6 +29,7 @@ namespace CalroRo.Backup
             catch (Exception e)
             {
                 Logger.Error("RestoreDB - Error: " + e.Message, e);                
+                throw;
             }
             return true;
         }
@@ -102,10 +103,10 @@ namespace CalroRo.Backup
                 DBContext.ClearInstance();
                 // Universities
                 Dictionary<int, string> universityId = new Dictionary<int, string>();
-                foreach (var u in Universities)
+                foreach (var u in Universities ?? new List<University>())
                 {
                     var id = u.ID;
-                    universityId.Add(id, u.newId);
+                    universityId[id] = u.newId;
                 }
 
                 // Projects
@@ -114,9 +115,9 @@ namespace CalroRo.Backup
                 {
                     var id = p.ID;
                     p.ID = 0;
-                    p.UniversityID = p.UniversityID == null ? null : universityId[Convert.ToInt32(p.UniversityID)];
+                    p.UniversityID = p.UniversityID == null ? null : MapId(universityId, p.UniversityID);
                     ProjectRepository.GetInstance().InsertProject(p);
-                    projectId.Add(id, p.newId);
+                    projectId[id] = p.newId;
                 }
 
                 // Categories
@@ -125,9 +126,9 @@ namespace CalroRo.Backup
                 {
                     var id = c.ID;
                     c.ID = 0;
-                    c.ProjectID = string.IsNullOrWhiteSpace(c.ProjectID) || c.ProjectID == "0" ? null : projectId[Convert.ToInt32(c.ProjectID)];
+                    c.ProjectID = string.IsNullOrWhiteSpace(c.ProjectID) || c.ProjectID == "0" ? null : MapId(projectId, c.ProjectID);
                     CategoryRepository.GetInstance().InsertCategory(c);
-                    categoryId.Add(id, c.newId);
+                    categoryId[id] = c.newId;
                 }
 
                 // Content
@@ -136,11 +137,11 @@ namespace CalroRo.Backup
                 {
                     var id = co.ID;
                     co.ID = 0;
-                    co.CategoryID = co.CategoryID == null ? null : categoryId[Convert.ToInt32(co.CategoryID)];
+                    co.CategoryID = co.CategoryID == null ? null : MapId(categoryId, co.CategoryID);
 
                     // InsertContent
                     ContentRepository.GetInstance().InsertContent(co);
-                    contentId.Add(id, co.newId);
+                    contentId[id] = co.newId;
                 }
 
                 // Settings
@@ -151,6 +152,9 @@ namespace CalroRo.Backup
                 }
                                
             }
+
+            // Older backups link rows by integer ids, the ones BackupDatabase writes by their GUIDs
+            static string MapId(Dictionary<int, string> ids, string id) => int.TryParse(id, out int i) ? ids[i] : id;
         }
     }    
 }
