@@ -40,6 +40,7 @@ public class NSView : NSResponder
     readonly List<NSView> subviews = new();
     internal NSWindow window;
     internal NSViewController ViewController;
+    internal string Name; // its outlet's name in the storyboard
 
     public NSView() { }
     public NSView(CGRect frameRect) { Frame = frameRect; }
@@ -128,6 +129,7 @@ public class NSTextField : NSControl
     public NSTextField(CGRect frameRect) : base(frameRect) { }
 
     public NSColor TextColor { get; set; } = NSColor.Black;
+    public string PlaceholderString { get; set; }
     public NSColor BackgroundColor { get; set; } = NSColor.White;
     public bool Editable { get; set; } = true;
     public bool Selectable { get; set; } = true;

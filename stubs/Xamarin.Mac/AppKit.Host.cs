@@ -1,20 +1,21 @@
 // Stand-in for Xamarin.Mac's AppKit application, storyboard, workspace, alert and panels (headless), written from
 // the callers in this repository. Hooks for the runtime (command loop, storyboard loader):
 //   NSApplication.PostToMainThread / RunPendingMainThreadWork() / MainThreadWorkQueued: the main-thread queue.
-//   NSApplication.OpenWindows, ModalStack (top = last), FrontWindow; ShowViewController(vc, modal) and
-//     Show(window, modal): ViewDidLoad once, ViewWillAppear, "window opened: <Class>", ViewDidAppear.
-//   NSApplication.SharedApplication.SendAction(selector, target, sender): to the [Action]/[Export] method of
-//     target, else along the responder chain (views, their controllers, window, its controllers, app, delegate).
-//   NSStoryboard.InstantiateHook: what InstantiateControllerWithIdentifier calls (set by the loader).
+//   NSApplication.OpenWindows, ModalStack (top = last), FrontWindow, MainWindow; ShowViewController(vc, modal) and
+//     Show(window, modal): ViewDidLoad once, ViewWillAppear, "window opened: <Class>[ (modal)]", ViewDidAppear.
+//   NSApplication.SharedApplication.SendAction(selector, target, sender): to the [Action]/[Export] method of target,
+//     else along the responder chain (views, their controllers, key and main window and their controllers, app, delegate).
+//   NSStoryboard.InstantiateHook: what InstantiateControllerWithIdentifier calls (by default AppKit.Storyboard.cs).
 //   NSAlert.Answers: RunModal's queued answers (default 1000, the first button).
 //   NSSavePanel.Answers (save and open panels): a path, or null = cancel; nothing queued = cancel.
-//   NSApplication.Main(args) runs NSApplication.Runner.
+//   NSApplication.Main(args): AppKit.Storyboard.cs; the command loop: AppKit.Commands.cs.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Foundation;
@@ -22,7 +23,7 @@ using ObjCRuntime;
 
 namespace AppKit;
 
-public class NSApplication : NSResponder
+public partial class NSApplication : NSResponder
 {
     static readonly ConcurrentQueue<Action> mainQueue = new();
     static readonly AutoResetEvent workQueued = new(false);
@@ -31,14 +32,13 @@ public class NSApplication : NSResponder
     public static readonly List<NSWindow> OpenWindows = new();
     public static readonly List<NSWindow> ModalStack = new();
     public static Thread MainThread { get; private set; }
-    public static Action<string[]> Runner;
+    public static NSWindow MainWindow { get; internal set; }
+    internal static StringBuilder Transcript;
 
     public static NSApplication SharedApplication => shared ?? (shared = new NSApplication());
     public NSApplicationDelegate Delegate { get; set; }
 
     public static void Init() => MainThread ??= Thread.CurrentThread;
-
-    public static void Main(string[] args) { Init(); Runner?.Invoke(args); }
 
     public void ActivateIgnoringOtherApps(bool flag) { }
 
@@ -49,7 +49,7 @@ public class NSApplication : NSResponder
         Environment.Exit(0);
     }
 
-    internal static void Say(string line) { lock (mainQueue) { Console.Out.WriteLine(line); Console.Out.Flush(); } }
+    internal static void Say(string line) { lock (mainQueue) { Console.Out.WriteLine(line); Console.Out.Flush(); Transcript?.AppendLine(line); } }
 
     public static bool IsMainThread => MainThread == null || MainThread == Thread.CurrentThread;
     public static WaitHandle MainThreadWorkQueued => workQueued;
@@ -78,15 +78,15 @@ public class NSApplication : NSResponder
     public static NSWindow FrontWindow =>
         ModalStack.Count > 0 ? ModalStack[ModalStack.Count - 1] : OpenWindows.LastOrDefault(w => !w.IgnoresMouseEvents);
 
-    internal static string NameOf(NSWindow w) =>
-        (w.WindowController?.GetType() ?? w.ContentViewController?.GetType() ?? w.GetType()).Name;
+    internal static string NameOf(NSWindow w) => (w.WindowController?.GetType() is { } t && t != typeof(NSWindowController) ? t
+        : w.ContentViewController?.GetType() ?? w.GetType()).Name;
 
     internal static void Opened(NSWindow w, bool modal)
     {
         OpenWindows.Add(w);
         if (modal) ModalStack.Add(w);
         w.IsVisible = true;
-        Say("window opened: " + NameOf(w));
+        Say("window opened: " + NameOf(w) + (modal ? " (modal)" : ""));
     }
 
     internal static void Closed(NSWindow w) { OpenWindows.Remove(w); ModalStack.Remove(w); w.IsVisible = false; }
@@ -94,7 +94,7 @@ public class NSApplication : NSResponder
     public static NSWindow ShowViewController(NSViewController vc, bool modal)
     {
         var window = vc.View.Window;
-        if (window?.IsVisible != true || window.ContentViewController != vc) Show(window = new NSWindow { ContentViewController = vc }, modal);
+        if (window?.IsVisible != true || window.ContentViewController != vc) Show(window = new NSWindow { ContentViewController = vc, Title = vc.Title ?? "" }, modal);
         return window;
     }
 
@@ -129,9 +129,9 @@ public class NSApplication : NSResponder
             yield return v;
             if (v.ViewController != null) yield return v.ViewController;
         }
-        var window = (sender as NSView)?.Window ?? FrontWindow;
-        if (window != null)
+        foreach (var window in new[] { (sender as NSView)?.Window ?? FrontWindow, MainWindow?.IsVisible == true ? MainWindow : null }.Distinct())
         {
+            if (window == null) continue;
             yield return window;
             if (window.WindowController != null) yield return window.WindowController;
             if (window.ContentViewController != null) yield return window.ContentViewController;
@@ -158,14 +158,13 @@ public class NSApplicationDelegate : NSObject
 
 public class NSStoryboard : NSObject
 {
-    public static Func<NSStoryboard, string, NSObject> InstantiateHook;
+    public static Func<NSStoryboard, string, NSObject> InstantiateHook = StandInStoryboard.Instantiate;
     public static NSStoryboard MainStoryboard { get; set; } = new NSStoryboard("Main");
 
     public NSStoryboard(string name) { Name = name; }
     public string Name { get; }
 
-    public NSObject InstantiateControllerWithIdentifier(string identifier) => InstantiateHook != null ? InstantiateHook(this, identifier)
-        : throw new InvalidOperationException("No storyboard loader (NSStoryboard.InstantiateHook) for '" + identifier + "'");
+    public NSObject InstantiateControllerWithIdentifier(string identifier) => InstantiateHook(this, identifier);
 }
 
 public class NSWorkspace : NSObject

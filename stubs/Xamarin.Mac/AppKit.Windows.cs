@@ -1,7 +1,7 @@
 // Stand-in for Xamarin.Mac's AppKit windows and controllers (headless), written from the callers in this
 // repository. Windows open and close through NSApplication's host state; <Class> in "window opened/closed: <Class>"
-// is the window controller's, else the content view controller's, else the window's class name. Close runs
-// ViewWillDisappear and ViewDidDisappear. NSScreen.MainScreen is the stand-in screen (CoreGraphics.cs).
+// is the window controller's (unless a plain NSWindowController), else the content view controller's, else the
+// window's. Close runs ViewWillDisappear and ViewDidDisappear. NSScreen.MainScreen is the stand-in screen (CoreGraphics.cs).
 using System;
 using CoreGraphics;
 using Foundation;
@@ -30,6 +30,7 @@ public class NSViewController : NSResponder
     }
 
     public NSStoryboard Storyboard { get => storyboard ?? NSStoryboard.MainStoryboard; set => storyboard = value; }
+    public string Title { get; set; }
     public virtual NSObject RepresentedObject { get; set; }
     public bool ViewLoaded => viewLoaded;
 
@@ -63,6 +64,7 @@ public class NSWindow : NSResponder
 
     public CGRect Frame => frame;
     public NSWindowLevel Level { get; set; }
+    public string Title { get; set; } = "";
     public NSWindowStyle StyleMask { get; set; } = NSWindowStyle.Titled | NSWindowStyle.Closable | NSWindowStyle.Resizable;
     public NSColor BackgroundColor { get; set; } = NSColor.WindowBackground;
     public CGSize MinSize { get; set; }
