@@ -1,7 +1,7 @@
 // Stand-in for the user's hands: line commands, read from stdin by NSApplication.Main (StandInCommands.Run: echoed
 // "> line", main-thread work run between them, the end of input ends the app), or run by a test with
 // StandInCommands.Execute(line), which returns what was printed (errors begin "error:", refusals "refused:").
-//   dump                        the open windows, the front one and each of its controls (kind, address, values...)
+//   dump                        the open windows, the front one and each of its controls (kind, address, values...), custom boxes (fill)
 //   type <control> <text>       sets an editable text field's or combo box's text
 //   click <control>             clicks a button or check box: its Activated handlers, else its action or segue
 //   choose <combo> <item>       selects a combo box item by its text, else its index (0 = first)
@@ -180,7 +180,9 @@ public static class StandInCommands
     {
         string Norm(string s) => s.Replace("…", "...").Trim().ToLowerInvariant();
         name = Norm(name);
-        var hits = all.Where(x => keys(x).Any(k => Norm(k) == name)).ToList();
+        // dump's names first (name#n is dump's n-th), then any key
+        var hits = all.Where(x => keys(x).Take(1).Any(k => Norm(k) == name)).ToList();
+        if (hits.Count < nth) hits = all.Where(x => keys(x).Any(k => Norm(k) == name)).ToList();
         if (hits.Count == 0) hits = all.Where(x => keys(x).Any(k => Norm(k).StartsWith(name))).ToList();
         return hits.Count >= nth ? hits[nth - 1] : null;
     }
@@ -215,7 +217,7 @@ public static class StandInCommands
         if (front == null) return s.ToString();
         s.Append("\nfront window: " + NSApplication.NameOf(front) + " \"" + front.Title + "\"" + (NSApplication.ModalStack.Contains(front) ? " (modal)" : ""));
         var views = Views(front);
-        foreach (var v in views.Where(v => v is NSControl or NSTextView or WKWebView or WebView || v.Name != null))
+        foreach (var v in views.Where(v => v is NSControl or NSTextView or WKWebView or WebView or NSBox { BoxType: NSBoxType.Custom } || v.Name != null))
         {
             string name = Keys(v).First();
             var same = views.Where(o => Keys(o).First() == name).ToList();
@@ -235,6 +237,7 @@ public static class StandInCommands
                 case NSColorWell w: s.Append(" colour " + Hex(w.Color)); break;
                 case NSImageView i: s.Append(i.Image == null ? " no image" : " image " + i.Image.Size.Width + "x" + i.Image.Size.Height); break;
                 case NSTableView t: s.Append(" rows " + t.RowCount + " selected " + t.SelectedRow); break;
+                case NSBox { BoxType: NSBoxType.Custom } b: s.Append(" fill " + Hex(b.FillColor)); break;
                 case NSBox b when b.Title != "": s.Append(" " + Q(b.Title)); break;
                 case WKWebView w: s.Append(" html " + (w.Html?.Length ?? 0) + " chars"); break;
             }

@@ -60,7 +60,6 @@ namespace DalsaLor.Tests
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             new DalsaLorBackup(folder).BackupDatabase();
             DatabaseHelper.Project_Add("Added later", "11010", Guid.NewGuid().ToString());
-            DataStore.onProjectLoad += p => { };
             NSSavePanel.Answers.Enqueue(Directory.GetFiles(folder).Single());
 
             var output = Capture(() => Menu("mnuRestoreClicked:"));

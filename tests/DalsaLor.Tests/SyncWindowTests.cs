@@ -13,11 +13,7 @@ namespace DalsaLor.Tests
     // Job 20: the sync window from Main.storyboard, driven by the stand-in's commands, behind the licence window.
     public class SyncWindowTests : TestApp
     {
-        static string Cmd(string line) => StandInCommands.Execute(line);
-
         static string Field(string name) => Regex.Match(Cmd("dump"), $"textField {name} = \"((?:[^\"\\\\]|\\\\.)*)\"").Groups[1].Value;
-
-        static void Open() => NSApplication.ShowViewController((SyncView)NSStoryboard.MainStoryboard.InstantiateControllerWithIdentifier("SyncView"), true);
 
         [Fact]
         public void SignInThenTheFirstSyncRunsTwiceAndLaterOpeningsSkipSignIn()
@@ -25,7 +21,7 @@ namespace DalsaLor.Tests
             string user = "reader" + Guid.NewGuid().ToString("N");
             try
             {
-                Open();
+                Open<SyncView>("SyncView");
                 Assert.Contains("btnSync \"Sync\" hidden", Cmd("dump"));
                 Cmd("type txtUsername " + user);
                 Cmd("click btnLogin");
@@ -50,7 +46,7 @@ namespace DalsaLor.Tests
                 Assert.Matches("^Client Changes:  0\\\\nServer Changes: 0\\\\nTotal Time: ", seen[seen.Count - 1]);
                 Cmd("close");
 
-                Open();
+                Open<SyncView>("SyncView");
                 Assert.Equal(clientId, Field("txtClientID"));
                 Assert.Contains("btnLogin \"Sign In\" hidden", Cmd("dump"));
             }

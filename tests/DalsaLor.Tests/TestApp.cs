@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using AppKit;
+using DalsaLor.Helpers;
 using DalsaLor.Models;
 using Xunit;
 
@@ -21,6 +25,45 @@ namespace DalsaLor.Tests
             var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalsaLor");
             if (Directory.Exists(dataDir))
                 Directory.Delete(dataDir, true);
+
+            // What an earlier test left behind: its windows, the main window's handlers, the front window file, the sync timer
+            NSApplication.ModalStack.Clear();
+            NSApplication.OpenWindows.Clear();
+            SyncManager.Stop();
+            foreach (var (type, name) in new[] { (typeof(DataStore), "onProjectLoad"), (typeof(DataStore), "onNewCategory"),
+                (typeof(DataStore), "onRemoveCategory"), (typeof(ViewController), "redrawCall"), (typeof(SyncManager), "_timer") })
+                type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            DataStore.onProjectLoad += p => { };
+            DataStore.ClearStore();
+            DataStore.MaxCategories = 100;
+            ViewController.CurrentProject = null;
+            Environment.SetEnvironmentVariable("OSASCRIPT_FRONT_WINDOW", null);
+        }
+
+        // Commands, one a line, as piped to the app; what they printed.
+        public static string Cmd(string lines) => string.Join("\n", lines.Split('\n').Select(StandInCommands.Execute).Where(s => s != ""));
+
+        public static T Open<T>(string id, bool modal = true) where T : NSViewController
+        {
+            var controller = (T)NSStoryboard.MainStoryboard.InstantiateControllerWithIdentifier(id);
+            NSApplication.ShowViewController(controller, modal);
+            return controller;
+        }
+
+        // The main window: its licence check opens RegisterView modal; the test forgets that window, never closes it.
+        public static ViewController MainWindow()
+        {
+            var main = (ViewController)NSStoryboard.MainStoryboard.InstantiateControllerWithIdentifier("ViewController");
+            Assert.Contains("window opened: RegisterView (modal)", Capture(() => NSApplication.ShowViewController(main, false)));
+            var register = NSApplication.ModalStack.Single();
+            NSApplication.ModalStack.Remove(register);
+            NSApplication.OpenWindows.Remove(register);
+            return main;
+        }
+
+        public static void CloseAll()
+        {
+            foreach (var window in NSApplication.OpenWindows.ToArray()) window.Close();
         }
 
         public static string Capture(Action action)

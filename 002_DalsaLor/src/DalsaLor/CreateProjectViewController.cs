@@ -179,7 +179,7 @@ namespace DalsaLor
                     CatLabels.FirstOrDefault(a => a.StringValue.Equals(cmbCategory.SelectedValue.ToString())).RemoveFromSuperview();
                     CatLabels.Remove(CatLabels.FirstOrDefault(a => a.StringValue.Equals(cmbCategory.SelectedValue.ToString())));
 
-                    if (DataStore.Categories.Any(a => a.Key.Name.Equals(cmbCategory.SelectedValue.ToString())))
+                    if (DataStore.Categories.Any(a => a.Key.Name.Equals(cmbCategory.SelectedValue.ToString()) && a.Key.ProjectID == DataStore.Projects.FirstOrDefault(b => b.Name.Equals(cmbProject.SelectedValue.ToString()))?.newId))
                     {
                         DataStore.RemoveCategory(DataStore.Categories.Keys.First(a => a.Name.Equals(cmbCategory.SelectedValue.ToString()) && a.ProjectID == DataStore.Projects.First(b => b.Name.Equals(cmbProject.SelectedValue.ToString())).newId));
                     }

@@ -143,7 +143,7 @@ namespace DalsaLor
             {
                 Name = CatName,
                 ProjectID = CatProjectID,
-                Colour = RGBA.NSColorToRGBA(NSColor.DarkGray).ToHex()
+                Colour = RGBA.NSColorToRGBA(NSColor.DarkGray.UsingColorSpace(NSColorSpace.CalibratedRGB)).ToHex()
             };
             AddCategory(category, new List<Content>() { }, true);
         }

@@ -52,7 +52,7 @@ namespace DalsaLor
 
             if (_data != null)
             {
-                txtTitle.StringValue = _data.WindowTitle ?? "";
+                txtTitle.StringValue = _data.WindowTitle?.Trim() ?? "";
                 txtLink.StringValue = _data.Url ?? "";
             }
         }

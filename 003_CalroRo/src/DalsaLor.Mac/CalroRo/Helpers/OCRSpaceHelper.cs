@@ -41,7 +41,6 @@ namespace CalroRo.Helpers
 
                 Logger.Debug(string.Format("OCRImage(url: {0}) base64Length: {1}", _url, encoded.Length));
 
-                httpClient.UploadValuesAsync(new Uri(_url), parValues);
                 httpClient.UploadValuesCompleted += (object s, UploadValuesCompletedEventArgs e) =>
                 {
                     var response = JsonConvert.DeserializeObject<OCRResponse>(httpClient.Encoding.GetString(e.Result));
@@ -60,6 +59,7 @@ namespace CalroRo.Helpers
                     }
                     return;
                 };
+                httpClient.UploadValuesAsync(new Uri(_url), parValues);
 
             }
 
