@@ -59,14 +59,21 @@ namespace DalsaLor.Tests
             var before = Snapshot();
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             new DalsaLorBackup(folder).BackupDatabase();
+            foreach (var project in DBContext.GetInstance().Projects.ToList())
+                DatabaseHelper.Project_Remove(project.newId);
             DatabaseHelper.Project_Add("Added later", "11010", Guid.NewGuid().ToString());
-            NSSavePanel.Answers.Enqueue(Directory.GetFiles(folder).Single());
+            MainWindow();
+            try
+            {
+                Assert.Contains("cmbProjects = \"Added later\" items [Added later]", Cmd("dump"));
 
-            var output = Capture(() => Menu("mnuRestoreClicked:"));
+                var output = Cmd("panel " + Directory.GetFiles(folder).Single() + "\nmenu Restore");
 
-            Assert.Contains("Database Restored", output);
-            Assert.Equal(before, Snapshot());
-            Assert.Equal(new[] { "Essay", "Thesis" }, DataStore.Projects.Select(p => p.Name).OrderBy(n => n));
+                Assert.Contains("Database Restored", output);
+                Assert.Equal(before, Snapshot());
+                Assert.Contains("items [Thesis, Essay]", Cmd("dump"));
+            }
+            finally { CloseAll(); }
         }
 
         [Fact]
