@@ -239,7 +239,7 @@ public static class StandInCommands
                 case NSTableView t: s.Append(" rows " + t.RowCount + " selected " + t.SelectedRow); break;
                 case NSBox { BoxType: NSBoxType.Custom } b: s.Append(" fill " + Hex(b.FillColor)); break;
                 case NSBox b when b.Title != "": s.Append(" " + Q(b.Title)); break;
-                case WKWebView w: s.Append(" html " + (w.Html?.Length ?? 0) + " chars"); break;
+                case WKWebView w: s.Append(" html " + (w.Html?.Length ?? 0) + " chars in " + WKWebView.HtmlFile); break;
             }
             if (v is NSControl c2 && c2.Action != null)
                 s.Append(c2.Target is StandInStoryboard.Segue segue ? " opens " + segue.Destination : " action " + c2.Action.Name);

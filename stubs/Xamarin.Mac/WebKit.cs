@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Mac's WebKit (headless), written from the callers in this repository. WKWebView keeps the
-// HTML it is given (Html, BaseUrl). Hook: WKWebView.PostScriptMessage(name, body) hands the handler registered
+// HTML it is given (Html, BaseUrl) and writes it to $TMPDIR/DalsaLor-webview.html, to be opened in a browser. Hook: WKWebView.PostScriptMessage(name, body) hands the handler registered
 // under name a message, as window.webkit.messageHandlers.<name>.postMessage(body) would; false if there is none.
 using System;
 using System.Collections.Generic;
@@ -59,7 +59,14 @@ public class WKWebView : NSView
     public string Html { get; private set; }
     public NSUrl BaseUrl { get; private set; }
 
-    public void LoadHtmlString(string htmlString, NSUrl baseUrl) { Html = htmlString; BaseUrl = baseUrl; }
+    public static readonly string HtmlFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DalsaLor-webview.html");
+
+    public void LoadHtmlString(string htmlString, NSUrl baseUrl)
+    {
+        Html = htmlString;
+        BaseUrl = baseUrl;
+        System.IO.File.WriteAllText(HtmlFile, htmlString);
+    }
 
     public bool PostScriptMessage(string name, string body)
     {
