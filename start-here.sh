@@ -6,7 +6,7 @@
 # stand-in's line commands (stubs/Xamarin.Mac/AppKit.Commands.cs); the app's log goes to stderr. The server it started
 # is stopped when the app ends. Build first: dotnet build DalsaLor.sln.
 set -uo pipefail
-repo="$(cd "$(dirname "$0")/.." && pwd)"
+repo="$(cd "$(dirname "$0")" && pwd)"
 app="$repo/002_DalsaLor/src/bin/Debug/net48"
 [ -f "$app/DalsaLor.exe" ] || { echo "start-here: $app/DalsaLor.exe is missing: build with dotnet build DalsaLor.sln" >&2; exit 1; }
 
