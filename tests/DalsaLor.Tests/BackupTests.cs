@@ -30,7 +30,8 @@ namespace DalsaLor.Tests
             return string.Join("\n", db.Projects.ToList().OrderBy(p => p.Name).Select(p => $"{p.newId} {p.Name}")
                 .Concat(db.Categories.ToList().Select(c => $"{c.newId} {c.Name} {c.Colour} {c.ProjectID}"))
                 .Concat(db.Content.ToList().OrderBy(c => c.Title).Select(c => $"{c.newId} {c.Title} {c.Data} {c.CategoryID} {c.Publisher} {c.PublishDate}"))
-                .Concat(db.Settings.ToList().Select(s => $"{s.newId} {s.OverlayColour} {s.ReferenceFormat}")));
+                .Concat(db.Settings.ToList().Select(s => $"{s.newId} {s.OverlayColour} {s.ReferenceFormat}"))
+                .Concat(db.Bookmarks.ToList().Select(b => $"{b.newId} {b.Name} {b.URL} {b.ProjectID}")));
         }
 
         static void Menu(string selector) => NSApplication.SharedApplication.SendAction(new Selector(selector), new AppDelegate(), null);
@@ -83,7 +84,8 @@ namespace DalsaLor.Tests
             File.WriteAllText(file, @"{""Projects"":[{""ID"":1,""Name"":""Old"",""Added"":""2019-01-01T00:00:00""},{""ID"":2,""Name"":""Older"",""Added"":""2019-01-01T00:00:00""}],
                 ""Categories"":[{""ID"":7,""Name"":""Quotes"",""Colour"":""1:1:0:0"",""ProjectID"":2}],
                 ""Content"":[{""ID"":3,""Title"":""Kept"",""Data"":""text"",""CategoryID"":7,""Added"":""2019-01-01T00:00:00""}],
-                ""Settings"":[{""ID"":1,""OverlayColour"":""0:1:1:1"",""ReferenceFormat"":""x""}],""Universities"":[]}");
+                ""Settings"":[{""ID"":1,""OverlayColour"":""0:1:1:1"",""ReferenceFormat"":""x""}],""Universities"":[],
+                ""Bookmarks"":[{""ID"":4,""Name"":""Docs"",""URL"":""http://a.example"",""ProjectID"":2}]}");
 
             new DalsaLorBackup("").RestoreDB(file);
 
@@ -92,6 +94,7 @@ namespace DalsaLor.Tests
             var quotes = db.Categories.ToList().Single();
             Assert.Equal(older.newId, quotes.ProjectID);
             Assert.Equal(quotes.newId, db.Content.ToList().Single().CategoryID);
+            Assert.Equal(older.newId, db.Bookmarks.ToList().Single().ProjectID);
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace DalsaLor.Tests
         public static void FrontWindow(string process, string title, string url = "https://a.example/page", string text = "Selected words", string fail = null)
         {
             var file = Path.GetTempFileName();
-            File.WriteAllText(file, fail != null ? "fail=" + fail : $"process={process}\ntitle={title}\nurl={url}\ntext={text}\n");
+            File.WriteAllText(file, fail != null ? "fail=" + fail : $"process={process}\ntitle={title}\nurl={url}\ntext={text.Replace("\n", "\ntext=")}\n");
             Environment.SetEnvironmentVariable("OSASCRIPT_FRONT_WINDOW", file);
         }
 
@@ -28,6 +28,17 @@ namespace DalsaLor.Tests
                 Assert.Equal("Sea levels", info.WindowTitle.Trim());
                 Assert.Equal("Text in " + browser, info.Data);
             }
+
+            // A title with commas, a selection of several lines, and one longer than a pipe holds
+            FrontWindow("Safari", "Tides, currents and waves", text: "First line\n\nThird line");
+            var lines = windowLib.GetSelectedTextFromActiveWindow();
+            Assert.Equal(("Tides, currents and waves", "First line\n\nThird line"), (lines.WindowTitle, lines.Data));
+            Assert.Equal("Tides, currents and waves", windowLib.GetBookmark().WindowTitle);
+            string longText = new string('x', 200000);
+            FrontWindow("Safari", "Long", text: longText);
+            var read = System.Threading.Tasks.Task.Run(() => windowLib.GetSelectedTextFromActiveWindow());
+            Assert.True(read.Wait(TimeSpan.FromSeconds(30)), "the capture hangs");
+            Assert.Equal(longText, read.Result.Data);
 
             FrontWindow("Preview", "/Users/me/papers/ocean-report.pdf");
             var pdf = windowLib.GetSelectedTextFromActiveWindow();

@@ -12,13 +12,13 @@ namespace DalsaLor.Tests
     {
         class Column { public string name { get; set; } public int pk { get; set; } }
 
-        [Fact]
-        public void OlderDatabaseMovesToTheGuidSchemaWithItsLinks()
+        static readonly long ticks = new DateTime(2019, 5, 4).Ticks;
+
+        static void OlderDatabase(params string[] more)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DBContext.GetConnectionString()));
             using (var old = new SQLiteConnection(DBContext.GetConnectionString(), true))
             {
-                long ticks = new DateTime(2019, 5, 4).Ticks;
                 old.Execute("create table Project (ID integer primary key autoincrement, Name varchar, ModuleNumber varchar, Added bigint, UniversityID integer)");
                 old.Execute("create table Category (ID integer primary key autoincrement, Name varchar, Colour varchar, ProjectID integer)");
                 old.Execute("create table Content (ID integer primary key autoincrement, Title varchar, Author varchar, Data varchar, Link varchar, Added bigint, CategoryID integer)");
@@ -27,10 +27,12 @@ namespace DalsaLor.Tests
                 old.Execute("insert into Category (ID, Name, Colour, ProjectID) values (5, 'Quotes', '1:1:0:0', 2)");
                 old.Execute($"insert into Content (ID, Title, Data, Link, Added, CategoryID) values (9, 'Kept', 'text', 'http://a.example', {ticks}, 5)");
                 old.Execute("insert into Setting (ID, Warning, OverlayColour, ReferenceFormat, EnableReference) values (1, 1, '0:1:1:1', 'x', 1)");
+                foreach (var sql in more) old.Execute(sql);
             }
+        }
 
-            var db = DBContext.GetInstance();
-
+        static void MovedWithItsLinks(DBContext db)
+        {
             var older = db.Projects.ToList().Single(p => p.Name == "Older");
             var quotes = db.Categories.ToList().Single();
             var kept = db.Content.ToList().Single();
@@ -39,6 +41,25 @@ namespace DalsaLor.Tests
             Assert.Equal(quotes.newId, kept.CategoryID);
             Assert.Equal(new DateTime(2019, 5, 4), kept.Added);
             Assert.Equal("0:1:1:1", db.Settings.ToList().Single().OverlayColour);
+        }
+
+        [Fact]
+        public void OlderDatabaseMovesToTheGuidSchemaWithItsLinks()
+        {
+            OlderDatabase();
+            MovedWithItsLinks(DBContext.GetInstance());
+        }
+
+        [Fact]
+        public void AMoveThatFailsHalfWayLeavesTheOlderDatabaseToMoveNextTime()
+        {
+            OlderDatabase("create table Content_Temp (ID integer)");   // left by an earlier move
+            var db = DBContext.GetInstance();
+            Assert.Equal(ticks, db.db.ExecuteScalar<long>("select Added from Projects where Name = 'Older'"));
+
+            db.db.Execute("drop table Content_Temp");
+            DBContext.ClearInstance();
+            MovedWithItsLinks(DBContext.GetInstance());
         }
 
         [Fact]

@@ -118,6 +118,10 @@ namespace DalsaLor.Tests
                 OCRSpaceHelper.OCR_KEY = null;
                 Cmd("click OCR");
                 Assert.Contains("alert: OCR failed | ", WaitFor("No API key provided"));
+                var url = typeof(OCRSpaceHelper).GetField("_url", BindingFlags.NonPublic | BindingFlags.Static);
+                url.SetValue(null, "http://127.0.0.1:1/parse/image");   // the OCR service out of reach
+                try { Assert.Contains("alert: OCR failed | ", Cmd("click OCR") + WaitFor("alert: OCR failed")); }
+                finally { url.SetValue(null, ConfigurationManager.AppSettings["OCRSpaceAddress"]); }
 
                 OCRSpaceHelper.OCR_KEY = new WebClient().DownloadString(ConfigurationManager.AppSettings["OCRKeyAddress"]);
                 Cmd("click OCR");

@@ -9,6 +9,7 @@ namespace DalsaLor.Models
 {
     public class DBContext
     {
+        private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(typeof(DBContext));
         private static DBContext instance;
         public SQLiteConnection db;
             
@@ -290,9 +291,10 @@ namespace DalsaLor.Models
                 }
             }
 
-            // Move to uuid
+            // Move to uuid, all or nothing
             try
             {
+                context.db.BeginTransaction();
                 if (context.db.Query<AnyRow>("SELECT [sql] FROM [sqlite_master] where name = 'Projects' and sql LIKE '%newId] string primary key%'").Count == 0)
                 {
                     context.db.Execute($"update Projects set Added = datetime(Added / 10000000 - 62135596800, 'unixepoch')");
@@ -356,9 +358,12 @@ namespace DalsaLor.Models
                     context.db.Execute("drop table Bookmarks;");
                     context.db.Execute("alter table Bookmarks_Temp rename to Bookmarks;");
                 }
+                context.db.Commit();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                context.db.Rollback();
+                Logger.Error("ManualMigration() - Move to uuid failed: " + e.Message, e);
             }
         }
     }

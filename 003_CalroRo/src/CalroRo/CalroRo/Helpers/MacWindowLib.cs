@@ -23,7 +23,7 @@ namespace CalroRo.Helpers
                 RedirectStandardError = redirect,
                 UseShellExecute = !redirect
             });
-            string resultBuffer = "";
+            string resultBuffer = null;
             if(redirect)
             {
                 var streamERROR = proc.StandardError;
@@ -32,19 +32,16 @@ namespace CalroRo.Helpers
                     if (e.Data != null)
                     {
                         Logger.Debug(e.Data.Substring(0, e.Data.Length > 20 ? 20 : e.Data.Length) + "... Total Clipboad Length: " + e.Data.Length);
+                        resultBuffer = resultBuffer == null ? e.Data : resultBuffer + "\n" + e.Data;
                     }
-                    resultBuffer += e.Data;
                 };
+                proc.BeginOutputReadLine();
                 LastError = streamERROR.ReadLine();
                 Logger.Error(LastError);
             }
             
-            if(redirect)
-            {
-                proc.BeginOutputReadLine();
-            }
             proc.WaitForExit();
-            return resultBuffer;
+            return resultBuffer ?? "";
         }
 
         public string GetLastError()
@@ -86,7 +83,7 @@ namespace CalroRo.Helpers
                 Logger.Debug("GetSelectedTextFromActiveWindow() - " + windowTitle);
                 windowTitle = windowTitle.Replace("{", "").Replace("}", "");
                 string processName = windowTitle.Split(',')[0];
-                info.WindowTitle = windowTitle.Split(',')[1];
+                info.WindowTitle = windowTitle.Split(new[] { ',' }, 2)[1].Trim();
                 switch (processName.ToLower())
                 {
                     case "google chrome":
@@ -135,7 +132,7 @@ namespace CalroRo.Helpers
                 Logger.Debug("GetSelectedTextFromActiveWindow() - " + windowTitle);
                 windowTitle = windowTitle.Replace("{", "").Replace("}", "");
                 string processName = windowTitle.Split(',')[0];
-                info.WindowTitle = windowTitle.Split(',')[1];
+                info.WindowTitle = windowTitle.Split(new[] { ',' }, 2)[1].Trim();
                 switch (processName.ToLower())
                 {
                     case "google chrome":

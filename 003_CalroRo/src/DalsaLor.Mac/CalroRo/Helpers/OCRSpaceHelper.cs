@@ -43,6 +43,13 @@ namespace CalroRo.Helpers
 
                 httpClient.UploadValuesCompleted += (object s, UploadValuesCompletedEventArgs e) =>
                 {
+                    if (e.Error != null)
+                    {
+                        Logger.Error(string.Format("OCRImage() Failed. Reason: {0}", e.Error.Message), e.Error);
+                        if (OnOCRFailed != null)
+                            OnOCRFailed(s, e.Error.Message);
+                        return;
+                    }
                     var response = JsonConvert.DeserializeObject<OCRResponse>(httpClient.Encoding.GetString(e.Result));
 
                     if (response.OCRExitCode == 1) // success

@@ -150,6 +150,13 @@ namespace CalroRo.Backup
                     // Insert Settings
                     SettingRepository.GetInstance().InsertSetting(s);
                 }
+
+                // Bookmarks
+                foreach (var b in Bookmarks ?? new List<Bookmark>())
+                {
+                    b.ProjectID = b.ProjectID == null ? null : MapId(projectId, b.ProjectID);
+                    BookmarkRepository.GetInstance().InsertBookmark(b);
+                }
                                
             }
 
