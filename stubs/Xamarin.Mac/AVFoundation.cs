@@ -1,7 +1,8 @@
 // Stand-in for Xamarin.Mac's AVFoundation (headless), written from the callers in this repository. One camera,
 // "Stand-in Camera", always authorized: while a session with its input runs, each AVCaptureVideoDataOutput hands its
 // delegate's DidOutputSampleBuffer a frame every ~200 ms on a background thread: the image file of the appSetting
-// StandInCameraImage (current directory, then the app's), else plain gray 640x480.
+// StandInCameraImage (current directory, then the app's), else plain gray 640x480. As a camera's buffer pool does, it hands
+// on no more than PoolSize frames that the delegate has not disposed: a delegate that keeps them stalls delivery.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -82,6 +83,8 @@ public class AVCaptureVideoDataOutput : AVCaptureOutput
     IAVCaptureVideoDataOutputSampleBufferDelegate sampleDelegate;
     Timer timer;
     int busy;
+    int undisposed;
+    const int PoolSize = 4;
     volatile bool running;
 
     public bool AlwaysDiscardsLateVideoFrames { get; set; } = true;
@@ -96,11 +99,11 @@ public class AVCaptureVideoDataOutput : AVCaptureOutput
     void Deliver(AVCaptureDevice device)
     {
         var target = sampleDelegate;
-        if (!running || target == null || Interlocked.Exchange(ref busy, 1) == 1) return;
+        if (!running || target == null || Volatile.Read(ref undisposed) >= PoolSize || Interlocked.Exchange(ref busy, 1) == 1) return;
         try
         {
-            using (var buffer = new CMSampleBuffer(new CVPixelBuffer(device.TakeFrame())))
-                target.DidOutputSampleBuffer(this, buffer, connection);
+            Interlocked.Increment(ref undisposed);
+            target.DidOutputSampleBuffer(this, new CMSampleBuffer(new CVPixelBuffer(device.TakeFrame()), () => Interlocked.Decrement(ref undisposed)), connection);
         }
         catch (Exception e) { Console.Error.WriteLine("Stand-in camera: frame delegate failed: " + e); }
         finally { Interlocked.Exchange(ref busy, 0); }

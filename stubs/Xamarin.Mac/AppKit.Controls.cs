@@ -165,8 +165,8 @@ public class NSComboBox : NSTextField
     {
         if (index < 0 || index >= items.Count) { SelectedIndex = -1; return; }
         SelectedIndex = index;
+        SelectionChanged?.Invoke(this, EventArgs.Empty);   // as in AppKit, the text still holds the previous entry here
         StringValue = items[(int)index]?.ToString() ?? "";
-        SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 }
 

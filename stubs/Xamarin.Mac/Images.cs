@@ -116,9 +116,11 @@ namespace CoreMedia
     public class CMSampleBuffer : IDisposable
     {
         readonly CVImageBuffer imageBuffer;
-        internal CMSampleBuffer(CVImageBuffer imageBuffer) { this.imageBuffer = imageBuffer; }
+        Action release;
+        // release gives the buffer back to the capture output's pool, on the first Dispose
+        internal CMSampleBuffer(CVImageBuffer imageBuffer, Action release) { this.imageBuffer = imageBuffer; this.release = release; }
         public CVImageBuffer GetImageBuffer() => imageBuffer;
-        public void Dispose() { }
+        public void Dispose() => System.Threading.Interlocked.Exchange(ref release, null)?.Invoke();
     }
 }
 

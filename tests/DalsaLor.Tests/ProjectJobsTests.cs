@@ -76,13 +76,24 @@ namespace DalsaLor.Tests
         public void ListsCreateTheProjectWithTheCategoriesLeft()
         {
             Category_Add(Project("Essay"), "Notes", "#00FF00");
-            Open("CreateProjectViewController");
+            DataStore.OnStartUp();
+            var lists = Open<CreateProjectViewController>("CreateProjectViewController");
             Assert.Equal("alert: Project Name is empty |", Cmd("click Create"));
-            Cmd("type cmbProject Thesis\nclick \"Add Project\"\nchoose cmbProject Thesis");
+            // typed, not chosen: a category named as one stored leaves only the list
+            Assert.Equal("", Cmd("type cmbProject Thesis\ntype cmbCategory Notes\nclick \"Add Category\"\nchoose cmbCategory Notes\nclick \"Remove Category\""));
+            Assert.Equal("Notes#00FF00", Cats("Essay"));
+
+            // the labels are the chosen project's categories, none left from another
+            Assert.Contains("textField Notes", Cmd("choose cmbProject Essay\ndump"));
+            Assert.DoesNotContain("textField Notes", Cmd("type cmbProject Thesis\nclick \"Add Project\"\ndump"));
+            Assert.DoesNotContain("textField Notes", Cmd("choose cmbProject Essay\nchoose cmbProject Thesis\ndump"));
             foreach (var name in new[] { "Sources", "Notes", "Quotes" }) Cmd($"type cmbCategory {name}\nclick \"Add Category\"");
-            Assert.Equal("", Cmd("choose cmbCategory Notes\nclick \"Remove Category\""));
+            Assert.Equal("", Cmd("choose cmbCategory Notes\nclick \"Remove Category\"\ntype cmbCategory Extra\nclick \"Add Category\""));
+            var labels = lists.View.Subviews.OfType<NSBox>().Single().Subviews.Cast<NSTextField>().ToList();
+            Assert.Equal(new[] { "Sources", "Quotes", "Extra" }, labels.Select(l => l.StringValue));
+            Assert.Equal(3, labels.Select(l => l.Frame.Y).Distinct().Count());
             Cmd("click Create");
-            Assert.Equal("Quotes#555555 Sources#555555", Cats("Thesis"));
+            Assert.Equal("Extra#555555 Quotes#555555 Sources#555555", Cats("Thesis"));
             Assert.Equal("Notes#00FF00", Cats("Essay"));
 
             Open("CreateProjectViewController");

@@ -56,7 +56,7 @@ namespace DalsaLor
 
         public void OnSwitch(Object o, EventArgs a)
         {
-            Project p = DataStore.Projects.FirstOrDefault(b => b.Name.Equals(cmbProject.StringValue));
+            Project p = DataStore.Projects.FirstOrDefault(b => b.Name.Equals(cmbProject.SelectedValue?.ToString()));
             if (p != null)
             {
                 foreach (NSTextField label in CatLabels)
@@ -76,6 +76,11 @@ namespace DalsaLor
             }
             else
             {
+                foreach (NSTextField label in CatLabels)
+                {
+                    label.RemoveFromSuperview();
+                }
+
                 CatLabels.Clear();
                 cmbCategory.RemoveAll();
                 Categories.Clear();
@@ -119,6 +124,11 @@ namespace DalsaLor
                     cmbProject.Add(NSObject.FromObject(cmbProject.StringValue));
                     Projects.Add(cmbProject.StringValue);
                     Categories.Clear();
+                    foreach (NSTextField label in CatLabels)
+                    {
+                        label.RemoveFromSuperview();
+                    }
+                    CatLabels.Clear();
                 }
             }
         }
@@ -178,8 +188,12 @@ namespace DalsaLor
                     Categories.Remove(cmbCategory.SelectedValue.ToString());
                     CatLabels.FirstOrDefault(a => a.StringValue.Equals(cmbCategory.SelectedValue.ToString())).RemoveFromSuperview();
                     CatLabels.Remove(CatLabels.FirstOrDefault(a => a.StringValue.Equals(cmbCategory.SelectedValue.ToString())));
+                    foreach (NSTextField label in CatLabels)
+                    {
+                        label.Frame = new CoreGraphics.CGRect(0, frmCatBox.Frame.Size.Height - 50 - (20 * CatLabels.IndexOf(label)), 120, 20);
+                    }
 
-                    if (DataStore.Categories.Any(a => a.Key.Name.Equals(cmbCategory.SelectedValue.ToString()) && a.Key.ProjectID == DataStore.Projects.FirstOrDefault(b => b.Name.Equals(cmbProject.SelectedValue.ToString()))?.newId))
+                    if (DataStore.Categories.Any(a => a.Key.Name.Equals(cmbCategory.SelectedValue.ToString()) && a.Key.ProjectID == DataStore.Projects.FirstOrDefault(b => b.Name.Equals(cmbProject.SelectedValue?.ToString()))?.newId))
                     {
                         DataStore.RemoveCategory(DataStore.Categories.Keys.First(a => a.Name.Equals(cmbCategory.SelectedValue.ToString()) && a.ProjectID == DataStore.Projects.First(b => b.Name.Equals(cmbProject.SelectedValue.ToString())).newId));
                     }

@@ -298,6 +298,7 @@ namespace DalsaLor
                     WebcamSubView.Hidden = true;
                 });
             }
+            sampleBuffer.Dispose();
         }
     }
 }

@@ -121,6 +121,10 @@ namespace DalsaLor.Helpers
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
                 var exited = p.WaitForExit((int)TimeSpan.FromMinutes(1).TotalMilliseconds);
+                if (!exited)
+                {
+                    p.Kill();
+                }
 
                 if (!string.IsNullOrWhiteSpace(error))
                 {

@@ -94,7 +94,7 @@ namespace DalsaLor
                         result = (await s.Sync());
                     }
                     txtSyncStatus.BeginInvokeOnMainThread(() => {
-                        txtSyncStatus.StringValue = result.ToString();
+                        txtSyncStatus.StringValue = result != null && result.syncResult.TotalSyncErrors == 0 ? result.ToString() : "Sync Failed";
                         DataStore.OnStartUp();
                         ViewController.TriggerRedraw();
                     });
