@@ -7,7 +7,7 @@
 # is stopped when the app ends. Build first: dotnet build DalsaLor.sln.
 set -uo pipefail
 repo="$(cd "$(dirname "$0")" && pwd)"
-app="$repo/002_DalsaLor/src/bin/Debug/net48"
+app="$repo/DalsaLor/bin/Debug/net48"
 [ -f "$app/DalsaLor.exe" ] || { echo "start-here: $app/DalsaLor.exe is missing: build with dotnet build DalsaLor.sln" >&2; exit 1; }
 
 server=""

@@ -1,5 +1,5 @@
 // Stands in for Dotmim.Sync (client side): the result, progress, parameter and exception types that
-// DradeDex (001_DradeDex/src/DradeDex/Program.cs) and the app (SyncHelper, SyncInfoResult, SyncView) use.
+// DradeDex (DradeDex/Program.cs) and the app (SyncHelper, SyncInfoResult, SyncView) use.
 // Written from those callers, not from Dotmim.Sync's code. SyncResult and what it holds are plain public
 // get/set properties so that System.Text.Json writes them in DradeDex and Newtonsoft.Json reads them back.
 using System;

@@ -16,7 +16,7 @@ namespace DalsaLor.Tests
     public abstract class TestApp
     {
         public static readonly string RepoDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-        public static readonly string AppDir = Path.Combine(RepoDir, "002_DalsaLor/src/bin/Debug/net48");
+        public static readonly string AppDir = Path.Combine(RepoDir, "DalsaLor/bin/Debug/net48");
 
         protected TestApp()
         {
