@@ -13,7 +13,7 @@ namespace DalsaLor
     {
         int catcount = 0;
 
-        NSView container = new CustomerView(new CoreGraphics.CGRect(0, 0, 200, 50));
+        NSView container = new FlippedView(new CoreGraphics.CGRect(0, 0, 200, 50));
 
         List<ctrCategoryDetail> categories = new List<ctrCategoryDetail>();
 
@@ -47,7 +47,7 @@ namespace DalsaLor
                 if (catcount < DataStore.MaxCategories)
                 {
 
-                    if (!categories.Any(cat => cat.f.StringValue.Equals(FldCategoryName.StringValue)))
+                    if (!categories.Any(cat => cat.fldCatName.StringValue.Equals(FldCategoryName.StringValue)))
                     {
                         int y = catcount * 31;
 
@@ -126,7 +126,7 @@ namespace DalsaLor
                         Category tempCat = new Category()
                         {
                             ProjectID = NewProject.newId,
-                            Name = tempCatDet.f.StringValue,
+                            Name = tempCatDet.fldCatName.StringValue,
                             Colour = RGBA.NSColorToRGBA(tempCatDet.clrColour.Color).ToHex()
                         };
                         DataStore.AddCategory(tempCat, new List<Content>(), true);

@@ -17,7 +17,7 @@ namespace DalsaLor
     {
         #region Fields
         Dictionary<Category, List<Content>> Catagories;
-        NSView container = new CustomerView(new CoreGraphics.CGRect(0, 0, 400, 50));
+        NSView container = new FlippedView(new CoreGraphics.CGRect(0, 0, 400, 50));
         List<CategorySelect> CategoriesUI = new List<CategorySelect>();
         List<CategorySelect> ProjectsUI = new List<CategorySelect>();
         List<Project> Projects = new List<Project>();
@@ -137,8 +137,8 @@ namespace DalsaLor
             if (ExportData.Count > 0)
             {
                 // loads up the export data
-                ReferenceFormats RefraricingSettings = DalsaLor.Helpers.ReferenceHelper.GetFormats().Single(t => t.Default);
-                if (string.IsNullOrWhiteSpace(RefraricingSettings.CslName))
+                ReferenceFormats ReferencingSettings = DalsaLor.Helpers.ReferenceHelper.GetFormats().Single(t => t.Default);
+                if (string.IsNullOrWhiteSpace(ReferencingSettings.CslName))
                 {
                     new NSAlert() { MessageText = "Invalid referent style, please choose a new style from the Settings window" }.RunModal();
                     return;
@@ -147,7 +147,7 @@ namespace DalsaLor
                 string ProjectName = Projects.FirstOrDefault(p => p.newId == ExportData.Keys.FirstOrDefault().ProjectID).Name;
                 // Export starts
                 MacWordExport export = new MacWordExport();
-                export.CreateWordDoc(ProjectName, ExportData, RefraricingSettings);
+                export.CreateWordDoc(ProjectName, ExportData, ReferencingSettings);
     
                 View.Window.Close();
             }

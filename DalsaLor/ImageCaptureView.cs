@@ -285,12 +285,12 @@ namespace DalsaLor
 
                 var cgImage = ciContext.CreateCGImage(ciImage, ciImage.Extent);
 
-                var imagee = new NSImage(cgImage, new CGSize((int)cgImage.Width, (int)cgImage.Height));
+                var image = new NSImage(cgImage, new CGSize((int)cgImage.Width, (int)cgImage.Height));
 
                 imgCapture.BeginInvokeOnMainThread(() =>
                 {
                     imgCapture.Hidden = false;
-                    imgCapture.Image = imagee;
+                    imgCapture.Image = image;
                     _takeCapture = false;
                     _gotImage = true;
                     btnCapture.Title = "Clear Image";

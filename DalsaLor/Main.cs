@@ -28,11 +28,11 @@ namespace DalsaLor
 			{
 				using (WebClient c = new WebClient())
 				{
-					var okHosts = c.DownloadString(System.Configuration.ConfigurationManager.AppSettings["OCRKeyAddress"] ?? "http://ocr-keys.example/ocr/ocr.php?app=key");
+					var ocrKey = c.DownloadString(System.Configuration.ConfigurationManager.AppSettings["OCRKeyAddress"] ?? "http://ocr-keys.example/ocr/ocr.php?app=key");
 
-					if (okHosts != "OK" && !okHosts.Contains(" "))
+					if (ocrKey != "OK" && !ocrKey.Contains(" "))
 					{
-						OCRSpaceHelper.OCR_KEY = okHosts;
+						OCRSpaceHelper.OCR_KEY = ocrKey;
 					}
 				}
 			}
@@ -51,47 +51,47 @@ namespace DalsaLor
 
 		private static void CreateLogger()
 		{
-			RollingFileAppender ass = new RollingFileAppender();
-			ass.Layout = new PatternLayout("%d [%t] %-5p %c - %m%n");
-			ass.AppendToFile = true;
-			ass.RollingStyle = RollingFileAppender.RollingMode.Size;
-			ass.MaxSizeRollBackups = 4;
-			ass.MaximumFileSize = "10MB";
-			ass.StaticLogFileName = true;
-			ass.File = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/Documents/DalsaLor/AppLog.Log";
-            ass.ActivateOptions();
+			RollingFileAppender appLogAppender = new RollingFileAppender();
+			appLogAppender.Layout = new PatternLayout("%d [%t] %-5p %c - %m%n");
+			appLogAppender.AppendToFile = true;
+			appLogAppender.RollingStyle = RollingFileAppender.RollingMode.Size;
+			appLogAppender.MaxSizeRollBackups = 4;
+			appLogAppender.MaximumFileSize = "10MB";
+			appLogAppender.StaticLogFileName = true;
+			appLogAppender.File = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/Documents/DalsaLor/AppLog.Log";
+            appLogAppender.ActivateOptions();
 
 			// Sync Logger
-			RollingFileAppender app = new RollingFileAppender();
-			app.Layout = new PatternLayout("%m%n");
-			app.AppendToFile = true;
-			app.RollingStyle = RollingFileAppender.RollingMode.Size;
-			app.MaxSizeRollBackups = 4;
-			app.MaximumFileSize = "10MB";
-			app.StaticLogFileName = true;
-			app.File = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/Documents/DalsaLor/Sync.Log";
-            app.ActivateOptions();
+			RollingFileAppender syncLogAppender = new RollingFileAppender();
+			syncLogAppender.Layout = new PatternLayout("%m%n");
+			syncLogAppender.AppendToFile = true;
+			syncLogAppender.RollingStyle = RollingFileAppender.RollingMode.Size;
+			syncLogAppender.MaxSizeRollBackups = 4;
+			syncLogAppender.MaximumFileSize = "10MB";
+			syncLogAppender.StaticLogFileName = true;
+			syncLogAppender.File = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/Documents/DalsaLor/Sync.Log";
+            syncLogAppender.ActivateOptions();
 
 			// Setup Sync Logger
 			var syncLogger = LogManager.GetLogger("SyncLogger");
 			var syncHier = (log4net.Repository.Hierarchy.Logger)syncLogger.Logger;
 			syncHier.Level = syncHier.Hierarchy.LevelMap["INFO"];
-			syncHier.AddAppender(app);
+			syncHier.AddAppender(syncLogAppender);
 
 			var dalsalorLogger = LogManager.GetLogger("DalsaLor");
 			var dalsalorHier = (log4net.Repository.Hierarchy.Logger)dalsalorLogger.Logger;
 			dalsalorHier.Level = dalsalorHier.Hierarchy.LevelMap["DEBUG"];
-			dalsalorHier.AddAppender(ass);
+			dalsalorHier.AddAppender(appLogAppender);
 
             var calroRoLogger = LogManager.GetLogger("CalroRo");
             var calroRoHier = (log4net.Repository.Hierarchy.Logger)calroRoLogger.Logger;
             calroRoHier.Level = calroRoHier.Hierarchy.LevelMap["DEBUG"];
-            calroRoHier.AddAppender(ass);
+            calroRoHier.AddAppender(appLogAppender);
 
             var dalsalorMainLogger = LogManager.GetLogger("DalsaLor");
             var dalsalorMainHier = (log4net.Repository.Hierarchy.Logger)dalsalorMainLogger.Logger;
             dalsalorMainHier.Level = dalsalorMainHier.Hierarchy.LevelMap["DEBUG"];
-            dalsalorMainHier.AddAppender(ass);
+            dalsalorMainHier.AddAppender(appLogAppender);
         }
 	}
 }

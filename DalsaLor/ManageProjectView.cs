@@ -25,7 +25,7 @@ namespace DalsaLor
 
         int catcount = 0;
 
-        NSView container = new CustomerView(new CGRect(0, 0, 200, 50));
+        NSView container = new FlippedView(new CGRect(0, 0, 200, 50));
         #endregion Fields
 
         #region Outlets
@@ -140,7 +140,7 @@ namespace DalsaLor
                 return;
             }
 
-            if (Categories.Any(cat => cat.f.StringValue.Equals(TextCategoryName.StringValue)))
+            if (Categories.Any(cat => cat.fldCatName.StringValue.Equals(TextCategoryName.StringValue)))
             {
                 NSAlert alert = new NSAlert() { MessageText = "CategoryName already Exists" };
                 alert.RunModal();
@@ -216,7 +216,7 @@ namespace DalsaLor
                 {
                     Category Cat = DataStore.Categories.Keys.FirstOrDefault(Cat => Cat.newId == c.ID);
 
-                    Cat.Name = c.f.StringValue;
+                    Cat.Name = c.fldCatName.StringValue;
                     Cat.Colour = RGBA.NSColorToRGBA(c.clrColour.Color).ToHex();
 
                     SyncManager.NeedToSync = true;
@@ -227,7 +227,7 @@ namespace DalsaLor
                 {
                     var cat = new Category();
                     cat.Colour = RGBA.NSColorToRGBA(c.clrColour.Color).ToHex();
-                    cat.Name = c.f.StringValue;
+                    cat.Name = c.fldCatName.StringValue;
                     cat.ProjectID = project.newId;
                     DataStore.AddCategory(cat, new List<Content>(), true);
 

@@ -13,13 +13,13 @@ namespace DalsaLor
 {
     public partial class SyncView : NSViewController
     {
-        private SyncHelper s;
+        private SyncHelper _syncHelper;
         private bool _firstSync = false;
         private string _clientId;
 
         public SyncView(IntPtr handle) : base(handle)
         {
-            s = new SyncHelper();    
+            _syncHelper = new SyncHelper();    
         }
 
         public override void ViewDidAppear()
@@ -30,11 +30,11 @@ namespace DalsaLor
             this.btnCancel.Activated += BtnCancel_Activated;
             this.btnLogin.Activated += BtnLogin_Activated;
 
-            if (s.HasSyncSetup())
+            if (_syncHelper.HasSyncSetup())
             {
                 _firstSync = false;
-                txtClientID.StringValue = "ClientID: " + s.ClientId;
-                _clientId = s.ClientId;
+                txtClientID.StringValue = "ClientID: " + _syncHelper.ClientId;
+                _clientId = _syncHelper.ClientId;
                 pnlLogin.Hidden = true;
             }
             else
@@ -74,24 +74,24 @@ namespace DalsaLor
         {
             if (_firstSync)
             {
-                s.SetupSync(_clientId);
+                _syncHelper.SetupSync(_clientId);
                 SyncManager.StartAutoSync();
             }
             btnSync.Enabled = false;
             txtSyncStatus.StringValue = _firstSync ? "Starting Initial Sync....." : "Syncing....";
             _ = Task.Run(async () =>
             {
-                var result = (await s.Sync());
+                var result = (await _syncHelper.Sync());
                 if (result != null && result.syncResult.TotalSyncErrors == 0)
                 {
                     if (_firstSync)
                     {
                         _firstSync = false;
                         txtSyncStatus.BeginInvokeOnMainThread(() => {
-                            s.UpdateAllRows();
+                            _syncHelper.UpdateAllRows();
                             txtSyncStatus.StringValue = "Initial Sync 1 out of 2 complete...";
                         });
-                        result = (await s.Sync());
+                        result = (await _syncHelper.Sync());
                     }
                     txtSyncStatus.BeginInvokeOnMainThread(() => {
                         txtSyncStatus.StringValue = result != null && result.syncResult.TotalSyncErrors == 0 ? result.ToString() : "Sync Failed";

@@ -24,7 +24,7 @@ namespace DalsaLor
 		private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(typeof(ViewController));
 
 		private Dictionary<string, List<NSView>> DynamicUIElements = new Dictionary<string, List<NSView>>();
-		NSView container = new CustomerView(new CGRect(0,0,800,35));
+		NSView container = new FlippedView(new CGRect(0,0,800,35));
 
 		[Outlet]
 		private NSButton _btnCategory { get; set; }
@@ -98,17 +98,17 @@ namespace DalsaLor
 
 			if (!DynamicUIElements.ContainsKey(CategoryName))
 			{
-				var ccID = DataStore.Categories.Keys.First(cat => cat.Name.Equals(CategoryName) && cat.ProjectID == ProjectID);
+				var category = DataStore.Categories.Keys.First(cat => cat.Name.Equals(CategoryName) && cat.ProjectID == ProjectID);
 
-				var result = CategoryCount / maxDIV;
-				var y = CategoryCount >= maxDIV ? CategoryCount % maxDIV : CategoryCount;
+				var row = CategoryCount / maxDIV;
+				var column = CategoryCount >= maxDIV ? CategoryCount % maxDIV : CategoryCount;
 
-				var CategoryButton = new NSButton(new CGRect(y * 130, result * 35, 130, 40))
+				var CategoryButton = new NSButton(new CGRect(column * 130, row * 35, 130, 40))
 				{
 					Title = ViewHelper.TruncateString(CategoryName, 12) +
 							" (" + DataStore.Categories.FirstOrDefault(cat => cat.Key.Name.Equals(CategoryName) && cat.Key.ProjectID == ProjectID).Value.Count + ")"
 				};
-				var HighlightBox = new NSBox(new CGRect(y * 130, result * 35, 130, 35))
+				var HighlightBox = new NSBox(new CGRect(column * 130, row * 35, 130, 35))
 				{
 					Title = ""
 				};
@@ -123,23 +123,23 @@ namespace DalsaLor
 
 				container.AddSubview(HighlightBox);
 				container.AddSubview(CategoryButton);
-				container.Frame = new CGRect(0, 0, 2400, (1 + result) * 40);
+				container.Frame = new CGRect(0, 0, 2400, (1 + row) * 40);
 
-				if (ccID.Colour != null && !string.IsNullOrEmpty(ccID.Colour))
+				if (category.Colour != null && !string.IsNullOrEmpty(category.Colour))
 				{
 					try
 					{
-						var cc = CalroRo.Helpers.RGBA.ParseString(ccID.Colour).ToNSColor();
+						var cc = CalroRo.Helpers.RGBA.ParseString(category.Colour).ToNSColor();
 						CategoryButton.BezelStyle = NSBezelStyle.Rounded;
 						HighlightBox.FillColor = cc;
 					}
 					catch (Exception e)
 					{
-						Logger.Error("Failed to Parse Colour String: " + ccID.Colour + "Caused Exception",e);
+						Logger.Error("Failed to Parse Colour String: " + category.Colour + "Caused Exception",e);
 					}
 				}
 
-				if (result > 1)
+				if (row > 1)
 				{
 					scrCategoryScroll.HasVerticalScroller = true;
 				}

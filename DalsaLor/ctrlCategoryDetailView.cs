@@ -10,7 +10,7 @@ namespace DalsaLor
     public class ctrlCategoryDetailView : NSView
     {
         public NSColorWell clrColour;
-        public NSTextField f;
+        public NSTextField fldCatName;
         public ctrlCategoryDetailView (IntPtr handle) : base (handle)
         {
         }
@@ -18,7 +18,7 @@ namespace DalsaLor
         public void start()
         {
             
-            f = txtCategoryName;
+            fldCatName = txtCategoryName;
             clrColour = clrColourPicker;
         }
 

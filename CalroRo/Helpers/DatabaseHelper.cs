@@ -197,7 +197,7 @@ namespace CalroRo.Helpers
                                         });
         }
         #endregion
-        #region Category_Get_Exist(intProjectID, intCatID)
+        #region Category_Get_Exist(project_id, category_id)
         /// <summary>
         /// Checks if the category exist.
         /// </summary>
@@ -213,10 +213,10 @@ namespace CalroRo.Helpers
         /// <summary>
         /// Remove's the category and all it's associated content
         /// </summary>
-        /// <param name="intCatID">The category ID</param>
-        public static void Category_Remove(string intCatID)
+        /// <param name="category_id">The category ID</param>
+        public static void Category_Remove(string category_id)
         {
-            var category = CategoryRepository.GetInstance(null).Categories().FirstOrDefault(c => c.newId == intCatID);
+            var category = CategoryRepository.GetInstance(null).Categories().FirstOrDefault(c => c.newId == category_id);
 
             if (category != null)
                 CategoryRepository.GetInstance(null).DeleteCategory(category);
@@ -526,11 +526,11 @@ namespace CalroRo.Helpers
         /// <summary>
         /// Returns the given project's name.
         /// </summary>
-        /// <param name="intProjectID">The int project identifier.</param>
+        /// <param name="project_id">The project identifier.</param>
         /// <returns>Project's name</returns>
-        public static string Project_Get_Name(string intProjectID)
+        public static string Project_Get_Name(string project_id)
         {
-            var project = ProjectRepository.GetInstance(null).Projects().FirstOrDefault(p => p.newId == intProjectID);
+            var project = ProjectRepository.GetInstance(null).Projects().FirstOrDefault(p => p.newId == project_id);
 
             if (project != null)
                 return project.Name;
@@ -566,10 +566,10 @@ namespace CalroRo.Helpers
         /// <summary>
         /// Remove's the project
         /// </summary>
-        /// <param name="intProjectID">The project ID</param>
-        public static void Project_Remove(string intProjectID)
+        /// <param name="project_id">The project ID</param>
+        public static void Project_Remove(string project_id)
         {
-            var project = ProjectRepository.GetInstance(null).Projects().FirstOrDefault(p => p.newId == intProjectID);
+            var project = ProjectRepository.GetInstance(null).Projects().FirstOrDefault(p => p.newId == project_id);
 
             if (project != null)
                 ProjectRepository.GetInstance(null).DeleteProject(project);

@@ -15,7 +15,7 @@ namespace DalsaLor
         {
             public delegate void CategoryRemove(ctrCategoryDetail obj);
             public NSColorWell clrColour;
-            public NSTextField f;
+            public NSTextField fldCatName;
             private NSButton clear;
             public string ID;
             public event CategoryRemove removeThis;
@@ -23,9 +23,9 @@ namespace DalsaLor
             public ctrCategoryDetail(float y, NSColor c, string catName) : base(new CoreGraphics.CGRect(0, y, 700, 100))
             {
                 Title = "";
-                f = new NSTextField(new CoreGraphics.CGRect(0, 50, 120, 20));
-                f.StringValue = catName;
-                AddSubview(f);
+                fldCatName = new NSTextField(new CoreGraphics.CGRect(0, 50, 120, 20));
+                fldCatName.StringValue = catName;
+                AddSubview(fldCatName);
                 clrColour = new NSColorWell(new CoreGraphics.CGRect(130, 50, 40, 20));
                 clrColour.Color = c;
                 AddSubview(clrColour);
@@ -34,7 +34,7 @@ namespace DalsaLor
                 clear.BezelStyle = NSBezelStyle.Rounded;
                 clear.Title = "remove";
                 AddSubview(clear);
-                removeThis += ctrCategoryDetail_removeThis_;
+                removeThis += ctrCategoryDetail_removeThis;
 
                 clear.Target = this;
                 clear.Activated += (object sender, EventArgs e) => {
@@ -60,7 +60,7 @@ namespace DalsaLor
 
             }
 
-            void ctrCategoryDetail_removeThis_(ctrCategoryDetail name)
+            void ctrCategoryDetail_removeThis(ctrCategoryDetail name)
             {
                 RemoveFromSuperview();
             }

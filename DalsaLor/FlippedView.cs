@@ -3,9 +3,9 @@ using CoreGraphics;
 
 namespace DalsaLor
 {
-    public class CustomerView: NSView
+    public class FlippedView: NSView
     {
-        public CustomerView(CGRect rect) : base(rect) { }
+        public FlippedView(CGRect rect) : base(rect) { }
 
         public override void DrawRect(CGRect dirtyRect)
         {
