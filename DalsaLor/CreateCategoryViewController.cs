@@ -121,13 +121,11 @@ namespace DalsaLor
 
                     foreach (ctrCategoryDetail cat in categories)
                     {
-                        ctrCategoryDetail tempCatDet = cat;
-
                         Category tempCat = new Category()
                         {
                             ProjectID = NewProject.newId,
-                            Name = tempCatDet.fldCatName.StringValue,
-                            Colour = RGBA.NSColorToRGBA(tempCatDet.clrColour.Color).ToHex()
+                            Name = cat.fldCatName.StringValue,
+                            Colour = RGBA.NSColorToRGBA(cat.clrColour.Color).ToHex()
                         };
                         DataStore.AddCategory(tempCat, new List<Content>(), true);
                     }

@@ -86,9 +86,7 @@ namespace DalsaLor
                 foreach (Project p in Projects)
                 {
                     var CategoryProject = new CategorySelect(x * 45, p.Name, p.newId, true, null, NSColor.Black);
-                    CGPoint origin = CategoryProject.Frame.Location;
 
-                    CGPoint LastScrollBoxPos = new CGPoint(0, 0);
                     ProjectsUI.Add(CategoryProject);
                     x++;
 
@@ -97,11 +95,10 @@ namespace DalsaLor
                         CategorySelect Category_X = new CategorySelect(x * 45, cat.Name, cat.newId, false, CategoryProject, RGBA.ParseString(cat.Colour).ToNSColor());
 
                         CategoriesUI.Add(Category_X);
-                        LastScrollBoxPos = Category_X.Frame.Location;
                         x++;
                     }
                 }
-                ExportOutlineView _overlay = new ExportOutlineView(ProjectsUI, CategoriesUI, scvScrollView);
+                new ExportOutlineView(ProjectsUI, CategoriesUI, scvScrollView);
             }
             else
             {

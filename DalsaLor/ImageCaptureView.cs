@@ -167,8 +167,7 @@ namespace DalsaLor
         {
             captureSession = new AVCaptureSession();
             captureSession.SessionPreset = AVCaptureSession.PresetPhoto;
-            var captureDevice = device;
-            captureDeviceInput = AVCaptureDeviceInput.FromDevice(captureDevice);
+            captureDeviceInput = AVCaptureDeviceInput.FromDevice(device);
 
             if (captureDeviceInput == null)
             {
@@ -285,7 +284,7 @@ namespace DalsaLor
 
                 var cgImage = ciContext.CreateCGImage(ciImage, ciImage.Extent);
 
-                var image = new NSImage(cgImage, new CGSize((int)cgImage.Width, (int)cgImage.Height));
+                var image = new NSImage(cgImage, new CGSize(cgImage.Width, cgImage.Height));
 
                 imgCapture.BeginInvokeOnMainThread(() =>
                 {

@@ -113,7 +113,7 @@ namespace DalsaLor
                 };
                 alert.AddButton("OK");
                 alert.AddButton("Cancel");
-                Int32 result = (Int32)alert.RunModal();
+                var result = alert.RunModal();
 
                 if (result == 1000)
                 {

@@ -75,13 +75,11 @@ namespace DalsaLor
         void CslSelector_OnStyleSelected(DalsaLor.Models.CitationStyle style)
         {
             // Add the style to the style combobox
-            var style2 = new DalsaLor.Models.ReferenceFormats
+            _refFormats.Add(new DalsaLor.Models.ReferenceFormats
             {
                 Name = style.citationName,
                 CslName = style.citationFile
-            };
-
-            _refFormats.Add(style2);
+            });
             cmbRefrenceSettings.Add(new NSString(style.citationName));
 
         }

@@ -105,8 +105,7 @@ namespace CalroRo.Backup
                 Dictionary<int, string> universityId = new Dictionary<int, string>();
                 foreach (var u in Universities ?? new List<University>())
                 {
-                    var id = u.ID;
-                    universityId[id] = u.newId;
+                    universityId[u.ID] = u.newId;
                 }
 
                 // Projects

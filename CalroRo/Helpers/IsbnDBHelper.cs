@@ -28,15 +28,15 @@ namespace CalroRo.Helpers
                     Book book = new Book();
 
                     book.ISBN = ISBN;
-                    book.Title = ((JToken)data).SelectToken("$..title").Value<string>();
-                    book.Author = ((JToken)data).SelectToken("$..authors[0]")?.Value<string>();
-                    book.PublishDate = ((JToken)data).SelectToken("$..publish_date")?.Value<string>().Substring(0, 4);
+                    book.Title = data.SelectToken("$..title").Value<string>();
+                    book.Author = data.SelectToken("$..authors[0]")?.Value<string>();
+                    book.PublishDate = data.SelectToken("$..publish_date")?.Value<string>().Substring(0, 4);
                     if (String.IsNullOrWhiteSpace(book.PublishDate))
-                        book.PublishDate = ((JToken)data).SelectToken("$..date_published")?.Value<string>().Substring(0, 4);
-                    book.PublisherName = ((JToken)data).SelectToken("$..publisher")?.Value<string>();
-                    book.CoverUrl = ((JToken)data).SelectToken("$..image")?.Value<string>();
-                    book.PlaceOfPublication = ((JToken)data).SelectToken("$..location")?.Value<string>();
-                    book.Edition = ((JToken)data).SelectToken("$..edition")?.Value<string>();
+                        book.PublishDate = data.SelectToken("$..date_published")?.Value<string>().Substring(0, 4);
+                    book.PublisherName = data.SelectToken("$..publisher")?.Value<string>();
+                    book.CoverUrl = data.SelectToken("$..image")?.Value<string>();
+                    book.PlaceOfPublication = data.SelectToken("$..location")?.Value<string>();
+                    book.Edition = data.SelectToken("$..edition")?.Value<string>();
 
                     return book;
                 }

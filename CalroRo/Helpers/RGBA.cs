@@ -75,8 +75,7 @@ namespace CalroRo.Helpers
             var bytes = BitConverter.GetBytes(uint.Parse(hex, System.Globalization.NumberStyles.AllowHexSpecifier));
             if (BitConverter.IsLittleEndian)
                 bytes = bytes.Reverse().ToArray();
-            float pi = BitConverter.ToSingle(bytes, 0);
-            return pi;
+            return BitConverter.ToSingle(bytes, 0);
         }
 
         public static RGBA ParseHexString(string hexString)

@@ -46,7 +46,7 @@ namespace DalsaLor
                     alert.AddButton("OK");
                     alert.AddButton("Cancel");
 
-                    var result = (int)alert.RunModal();
+                    var result = alert.RunModal();
                     //   result == 1000 Ok
                     //   result == 1001 Cancel
                     if (result == 1000)
@@ -174,8 +174,7 @@ namespace DalsaLor
         {
             public override NSView GetView(NSOutlineView outlineView, NSTableColumn tableColumn, NSObject item)
             {
-                var res = (CategorySelect)item;
-                return res;
+                return (CategorySelect)item;
             }
         }
 
@@ -193,19 +192,19 @@ namespace DalsaLor
 
             public override nint GetChildrenCount(NSOutlineView outlineView, NSObject item)
             {
-                item = item == null ? (NSObject)Root : item;
+                item = item == null ? Root : item;
                 return ((CategorySelect)item).Branch.Count;
             }
 
             public override NSObject GetChild(NSOutlineView outlineView, nint childIndex, NSObject item)
             {
-                item = item == null ? (NSObject)Root : item;
+                item = item == null ? Root : item;
                 return ((CategorySelect)item).Branch[(int)childIndex];
             }
 
             public override bool ItemExpandable(NSOutlineView outlineView, NSObject item)
             {
-                item = item == null ? (NSObject)Root : item;
+                item = item == null ? Root : item;
                 return ((CategorySelect)item).IsProject();
             }
 
