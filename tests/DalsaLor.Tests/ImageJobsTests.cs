@@ -16,7 +16,7 @@ using Xunit;
 
 namespace DalsaLor.Tests
 {
-    // Jobs 10 to 13, behind the licence window, driven by the stand-in's commands; screen and camera: stubs/devices.
+    // Screen snip, webcam, OCR and ISBN, behind the licence window, driven by the stand-in's commands; screen and camera: stubs/devices.
     public class ImageJobsTests : TestApp
     {
         static string Field(string name) => Regex.Match(Cmd("dump"), $"(?:textField|comboBox) {name} = \"((?:[^\"\\\\]|\\\\.)*)\"").Groups[1].Value;

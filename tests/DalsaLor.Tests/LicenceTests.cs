@@ -4,7 +4,7 @@ using Xunit;
 
 namespace DalsaLor.Tests
 {
-    // Job 4, behind the licence window: RegisterView from Main.storyboard, driven with the stand-in's commands.
+    // The licence, behind the licence window: RegisterView from Main.storyboard, driven with the stand-in's commands.
     // It is not closed here: closing it unlicensed ends the process, as RegisterView.ViewWillDisappear says; the test
     // only forgets its window afterwards, so that later tests' windows do not sit behind it.
     public class LicenceTests : TestApp

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace DalsaLor.Tests;
 
-// Jobs 14 (preview) and 15 (export to Word), behind the licence window: text, an image and a book in project Thesis.
+// Preview and export to Word, behind the licence window: text, an image and a book in project Thesis.
 public class PreviewExportTests : TestApp
 {
     static readonly string Jpeg = Convert.ToBase64String(((Func<byte[]>)(() =>

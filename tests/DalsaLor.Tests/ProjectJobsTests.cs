@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DalsaLor.Tests
 {
-    // Jobs 5 to 9, behind the licence window, driven by the stand-in's commands.
+    // Projects, categories and capture, behind the licence window, driven by the stand-in's commands.
     public class ProjectJobsTests : TestApp, IDisposable
     {
         static DBContext Db => DBContext.GetInstance();

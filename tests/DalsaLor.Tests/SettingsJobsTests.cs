@@ -16,7 +16,7 @@ using Xunit;
 
 namespace DalsaLor.Tests
 {
-    // Jobs 16, 17 and 21, behind the licence window: SettingsView and CitationStyleSelector from Main.storyboard,
+    // Settings, citation styles and updates, behind the licence window: SettingsView and CitationStyleSelector from Main.storyboard,
     // driven with the stand-in's commands, on what the main window's start leaves (the database opened by the
     // licence check, the overlay started clear, DataStore.OnStartUp).
     public class SettingsJobsTests : TestApp

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace DalsaLor.Tests
 {
-    // Job 3: `mono DalsaLor.exe` from the app's folder, as start-here.sh runs it, on a fresh HOME.
+    // The start: `mono DalsaLor.exe` from the app's folder, as start-here.sh runs it, on a fresh HOME.
     public class StartTests : TestApp
     {
         [Fact]

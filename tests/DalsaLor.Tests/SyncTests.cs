@@ -13,7 +13,7 @@ using Xunit;
 
 namespace DalsaLor.Tests
 {
-    // Jobs 1 and 20 without the window: the app's SyncHelper / SyncManager against a second database file that
+    // DradeDex and the sync without the window: the app's SyncHelper / SyncManager against a second database file that
     // syncs through Sync/DradeDex, as another Mac with the same account would.
     public class SyncTests : TestApp
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DalsaLor.Tests
 {
-    // Job 20: the sync window from Main.storyboard, driven by the stand-in's commands, behind the licence window.
+    // The sync window from Main.storyboard, driven by the stand-in's commands, behind the licence window.
     public class SyncWindowTests : TestApp
     {
         static string Field(string name) => Regex.Match(Cmd("dump"), $"textField {name} = \"((?:[^\"\\\\]|\\\\.)*)\"").Groups[1].Value;
