@@ -429,8 +429,8 @@ namespace DalsaLor
 						Logger.Debug("ImageSnip_OnImageCaptured() - Got Image Size: " + image.Width + "w x " + image.Height + "h");
 						var ProcessingView = Storyboard.InstantiateControllerWithIdentifier("ImageProcessingID") as ImageProcessingView;
 						ProcessingView.CurrentProjectId = CurrentProject.newId;
-						var dummyImage = new NSImage(image, new CGSize(image.Width, image.Height));
-						ProcessingView.SetImage(dummyImage);
+						var snippedImage = new NSImage(image, new CGSize(image.Width, image.Height));
+						ProcessingView.SetImage(snippedImage);
 						ProcessingView.SetData(result);
 						Logger.Debug("ImageSnip_OnImageCaptured() - Setting image processing view");
 						PresentViewControllerAsModalWindow(ProcessingView);

@@ -48,11 +48,11 @@ namespace DalsaLor.Helpers
 
             try
             {
-                var nt = c.db.Query<SettingsTemp>("select ClientID from Settings limit 1");
+                var settings = c.db.Query<SettingsTemp>("select ClientID from Settings limit 1");
 
-                if (nt.Count > 0)
+                if (settings.Count > 0)
                 {
-                    ClientId = nt[0].ClientID.ToString();
+                    ClientId = settings[0].ClientID.ToString();
                     return true;
                 }
                 else

@@ -133,10 +133,10 @@ namespace DalsaLor.Models
             // Create Directory from Connection String
             Directory.CreateDirectory(string.Format("{0}/DalsaLor", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)));
 
-            SQLiteConnection repo = new SQLiteConnection(Path.GetFullPath(connectionString), false);
+            SQLiteConnection connection = new SQLiteConnection(Path.GetFullPath(connectionString), false);
             Console.WriteLine(connectionString);
 
-            return new DBContext(repo, false);
+            return new DBContext(connection, false);
         }
 
         public static void ClearInstance()
