@@ -49,7 +49,7 @@ namespace CalroRo.Backup
                     Directory.CreateDirectory(BackUpPath);
                 }                
 
-                filePath = $"{BackUpPath}/PSBCK{DateTime.Now.ToString("MMddyyyyhhmmss")}.psdb";
+                filePath = $"{BackUpPath}/PSBCK{DateTime.Now.ToString("MMddyyyyHHmmss")}.psdb";
 
                 if (filePath != "")
                 {                    

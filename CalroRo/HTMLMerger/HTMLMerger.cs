@@ -11,7 +11,7 @@ namespace Ixvivik.HTMLMerger
     {
         //Logger object for log4net
         private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(typeof(HTMLMerger));
-        //The extension on output file
+        //The extension on the template file
         private const string EXTENSION = ".html";
 
         public string Render(string templatePath, Dictionary<Category, List<Content>> model)
@@ -19,7 +19,7 @@ namespace Ixvivik.HTMLMerger
             try
             {
                 //HTML temp storage
-                string fullBody = File.ReadAllText("CSHTML/Preview.html");
+                string fullBody = File.ReadAllText(templatePath + EXTENSION);
                 string buttons = "";
                 string content = "";
                 string tabs = "";

@@ -26,7 +26,7 @@ namespace CalroRo.Helpers
                     StyleCount = response.totalStyleCount;
                     return response.citationStyles; //Parse them and return
                 }
-                else return JsonConvert.DeserializeObject<List<CitationStyle>>(client.DownloadString(_host + "/api/styles/search?q=" + search)); //Parse them and return
+                else return JsonConvert.DeserializeObject<List<CitationStyle>>(client.DownloadString(_host + "/api/styles/search?q=" + WebUtility.UrlEncode(search))); //Parse them and return
             }
         }
 

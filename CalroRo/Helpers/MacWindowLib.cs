@@ -15,7 +15,7 @@ namespace CalroRo.Helpers
 
         private string RunAppleScript(string script, bool redirect)
         {
-            Process proc = Process.Start(new ProcessStartInfo
+            using Process proc = Process.Start(new ProcessStartInfo
             {
                 FileName = System.Configuration.ConfigurationManager.AppSettings["OsascriptPath"] ?? "/usr/bin/osascript",
                 Arguments = script,

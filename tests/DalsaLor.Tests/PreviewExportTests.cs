@@ -41,7 +41,8 @@ public class PreviewExportTests : TestApp
     static List<string> Paragraphs(string docx)
     {
         using var zip = new ZipArchive(File.OpenRead(docx));
-        Assert.Contains(zip.Entries, e => e.FullName.Contains("media/"));
+        using (var picture = Image.FromStream(zip.Entries.Single(e => e.FullName.Contains("media/")).Open()))
+            Assert.Equal(ImageFormat.Jpeg, picture.RawFormat);
         string xml = new StreamReader(zip.GetEntry("word/document.xml").Open()).ReadToEnd();
         return Regex.Matches(xml, "<w:p />|<w:p[ >].*?</w:p>").Cast<Match>()
             .Select(m => Regex.Replace(Regex.Replace(m.Value, "<w:pStyle w:val=\"(\\w+)\" />|<w:color w:val=\"(\\w+)\" />", "$1$2 "),
@@ -168,12 +169,16 @@ public class PreviewExportTests : TestApp
     public void PreviewShowsImagesInlineAndShortensLongLinks()
     {
         string link = "http://c.example/" + new string('x', 90);
-        string html = new Ixvivik.HTMLMerger.HTMLMerger().Render("", new Dictionary<Category, List<Content>> { [new Category { Name = "Illustrations", Colour = "#00FF00" }] =
-            new List<Content> { new Content { Title = "Plate", Data = "image:AAAA" }, new Content { Title = "Page", Data = "text", Link = link } } });
+        var model = new Dictionary<Category, List<Content>> { [new Category { Name = "Illustrations", Colour = "#00FF00" }] =
+            new List<Content> { new Content { Title = "Plate", Data = "image:AAAA" }, new Content { Title = "Page", Data = "text", Link = link } } };
+        string html = new Ixvivik.HTMLMerger.HTMLMerger().Render("CSHTML//Preview", model);
         Assert.Contains(">Illustrati.. (2)</button>", html);
         Assert.Contains("<div class=\"data\"><img src=\"data:image/png;base64, AAAA\" width=\"90%\" /></div>", html);
         Assert.Contains($"<a href=\"{link}\">{link.Substring(0, 78)}..</a>", html);
         Assert.Single(Regex.Matches(html, "<a href"));
+        string template = Path.GetTempFileName();
+        File.WriteAllText(template + ".html", "<main>{{Button}}</main>");
+        Assert.StartsWith("<main><button", new Ixvivik.HTMLMerger.HTMLMerger().Render(template, model));
     }
 
     [Fact]

@@ -96,6 +96,9 @@ namespace DalsaLor.Tests
                 Cmd("click btnAddStyle");
                 string list = Cmd("dump"), rows = Regex.Match(list, "tblResults rows ([1-9]\\d*)").Groups[1].Value;
                 Assert.Contains("txtStatus = \"Total Styles Available: " + rows + "\"", list);
+                Cmd("type txtSearch harvard & vancouver");
+                Cmd("click btnSearch");
+                Assert.Contains("tblResults rows 0", Cmd("dump"));
                 Cmd("type txtSearch harvard");
                 Cmd("click btnSearch");
                 Assert.Matches($"tblResults rows 1 selected -1\\s+textField \"{Regex.Escape(Harvard)}\"", Cmd("dump"));

@@ -145,9 +145,9 @@ namespace CalroRo.Helpers.Word
         {
             using MemoryStream ms = new MemoryStream();
             using Stream s = image.AsStream();
-            System.Drawing.Image i = System.Drawing.Image.FromStream(s);
-            i = ScaleImage(i, 450, 800);
-            i.Save(ms, i.RawFormat);
+            using System.Drawing.Image original = System.Drawing.Image.FromStream(s);
+            using System.Drawing.Image i = ScaleImage(original, 450, 800);
+            i.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
             ms.Seek(0, SeekOrigin.Begin);
             Xceed.Document.NET.Image im = doc.AddImage(ms, "image/jpeg");
             Picture p = im.CreatePicture();
@@ -210,6 +210,7 @@ namespace CalroRo.Helpers.Word
                         p.Append("Page ").AppendPageNumber(PageNumberFormat.normal);
                         p.Append(" | ").AppendPageCount(PageNumberFormat.normal);
                     }
+                    PageNumbers = false;   // the footers hold them now: a later save adds no second set
                 }
 
                 doc.SaveAs(fileName);
