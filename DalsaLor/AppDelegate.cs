@@ -100,6 +100,8 @@ namespace DalsaLor
 				catch (Exception ex)
 				{
 					Logger.Error(@"Error Restoring backup file", ex);
+					DataStore.OnStartUp();
+					ViewController.TriggerRedraw();
 
                     NSAlert alert = new NSAlert
                     {

@@ -22,7 +22,7 @@ namespace DalsaLor
         public AVCaptureSession captureSession;
         public AVCaptureDeviceInput captureDeviceInput;
         public AVCaptureOutput captureOutput;
-        private bool _takeCapture;
+        private volatile bool _takeCapture;
         private bool _gotImage;
         private ImageProcessingView _processingView;
         private Dictionary<string, string> _devices;
@@ -103,7 +103,7 @@ namespace DalsaLor
             btnCapture.Activated += BtnCapture_Activated;
             btnUseImage.Activated += BtnUseImage_Activated;
 
-            if ((Environment.OSVersion.Version.Major >= 10 && Environment.OSVersion.Version.Minor <= 13))
+            if ((Environment.OSVersion.Version.Major == 10 && Environment.OSVersion.Version.Minor <= 13))
             {
                 Logger.Info($"{Environment.OSVersion.ToString() + " Not requesting camera permissions"}");
                 SetupCameraDevices();
@@ -165,6 +165,7 @@ namespace DalsaLor
 
         public bool SetupCapture(AVCaptureDevice device)
         {
+            captureSession?.Dispose();
             captureSession = new AVCaptureSession();
             captureSession.SessionPreset = AVCaptureSession.PresetPhoto;
             captureDeviceInput = AVCaptureDeviceInput.FromDevice(device);
@@ -214,7 +215,7 @@ namespace DalsaLor
             else
             {
                 WebcamSubView.WantsLayer = true;
-                WebcamSubView.Layer.AddSublayer(captureVideoPreviewLayer);
+                WebcamSubView.Layer.Sublayers = new CALayer[] { captureVideoPreviewLayer };
             }
 
             captureSession.StartRunning();
@@ -225,7 +226,7 @@ namespace DalsaLor
         public NSImage MaxResizeImage(NSImage sourceImage, float maxWidth, float maxHeight)
         {
             var sourceSize = sourceImage.Size;
-            var maxResizeFactor = Math.Max(maxWidth / sourceSize.Width, maxHeight / sourceSize.Height);
+            var maxResizeFactor = Math.Min(maxWidth / sourceSize.Width, maxHeight / sourceSize.Height);
 
             if (maxResizeFactor > 1) return sourceImage;
 
@@ -277,7 +278,7 @@ namespace DalsaLor
 
             if (_takeCapture)
             {
-
+                _takeCapture = false;
                 var ciContext = CIContext.Create();
 
                 var ciImage = CIImage.FromImageBuffer(sampleBuffer.GetImageBuffer());
@@ -290,7 +291,6 @@ namespace DalsaLor
                 {
                     imgCapture.Hidden = false;
                     imgCapture.Image = image;
-                    _takeCapture = false;
                     _gotImage = true;
                     btnCapture.Title = "Clear Image";
                     btnUseImage.Enabled = true;

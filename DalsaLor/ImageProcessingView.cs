@@ -102,7 +102,7 @@ namespace DalsaLor
             var category = _categories[(int)cmbCategory.SelectedIndex];
             string data = !string.IsNullOrWhiteSpace(txtOCRText.StringValue) ? txtOCRText.StringValue : "image:" + ImageHelper.ImageToBase64(_image);
             DateTime? publishDate = null;
-            if (int.TryParse(txtPublishDate.StringValue, out int year))
+            if (int.TryParse(txtPublishDate.StringValue, out int year) && year >= 1 && year <= 9999)
                 publishDate = new DateTime(year, 1, 1);
             else if (DateTime.TryParse(txtPublishDate.StringValue, out DateTime date))
                 publishDate = date;

@@ -26,6 +26,9 @@ namespace DalsaLor
         {
             base.ViewDidAppear();
 
+            this.btnSync.Activated -= BtnSync_Activated;
+            this.btnCancel.Activated -= BtnCancel_Activated;
+            this.btnLogin.Activated -= BtnLogin_Activated;
             this.btnSync.Activated += BtnSync_Activated;
             this.btnCancel.Activated += BtnCancel_Activated;
             this.btnLogin.Activated += BtnLogin_Activated;
@@ -87,7 +90,7 @@ namespace DalsaLor
                     if (_firstSync)
                     {
                         _firstSync = false;
-                        txtSyncStatus.BeginInvokeOnMainThread(() => {
+                        txtSyncStatus.InvokeOnMainThread(() => {
                             _syncHelper.UpdateAllRows();
                             txtSyncStatus.StringValue = "Initial Sync 1 out of 2 complete...";
                         });
@@ -105,7 +108,10 @@ namespace DalsaLor
                         txtSyncStatus.StringValue = "Sync Failed";
                     });
                 }
-            });
+            }).ContinueWith(t => txtSyncStatus.BeginInvokeOnMainThread(() => {
+                if (t.IsFaulted) txtSyncStatus.StringValue = "Sync Failed";
+                btnSync.Enabled = true;
+            }));
         }
 
         private DalsaLorAuthenticateResponse Authenticate(string username, string password)

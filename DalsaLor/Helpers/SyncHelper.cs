@@ -125,6 +125,7 @@ namespace DalsaLor.Helpers
                 {
                     p.Kill();
                 }
+                else p.WaitForExit();   // with a timeout it returns before the last output lines are handed on
 
                 if (!string.IsNullOrWhiteSpace(error))
                 {

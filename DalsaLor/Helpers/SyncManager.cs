@@ -12,6 +12,7 @@ namespace DalsaLor.Helpers
         private static SyncHelper _sync;
 
         private static Timer _timer;
+        private static readonly object _syncLock = new object();
 
         public static void StartAutoSync()
         {
@@ -32,25 +33,31 @@ namespace DalsaLor.Helpers
         public static void Stop()
         {
             if(_timer != null)
+            {
                 _timer.Stop();
+                _timer = null;
+            }
         }
 
         private static void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (NeedToSync)
+            lock (_syncLock)
             {
-                NeedToSync = false;
-
-                SyncInfoResult syncResult = _sync.Sync().Result;
-                
-                if (DidSync != null)
+                if (NeedToSync)
                 {
-                    if (syncResult == null || syncResult.syncResult.TotalSyncErrors > 0)
-                        DidSync.Invoke(false);
-                    else
-                        DidSync.Invoke(true);
-                }
+                    NeedToSync = false;
+
+                    SyncInfoResult syncResult = _sync.Sync().Result;
+                
+                    if (DidSync != null)
+                    {
+                        if (syncResult == null || syncResult.syncResult.TotalSyncErrors > 0)
+                            DidSync.Invoke(false);
+                        else
+                            DidSync.Invoke(true);
+                    }
                     
+                }
             }
         }
     }

@@ -61,7 +61,6 @@ namespace CoreAnimation
     public class CALayer : NSObject
     {
         public CGRect Frame { get; set; }
-        public List<CALayer> Sublayers { get; } = new();
-        public void AddSublayer(CALayer layer) => Sublayers.Add(layer);
+        public CALayer[] Sublayers { get; set; }
     }
 }

@@ -107,6 +107,13 @@ namespace DalsaLor.Tests
 
             Assert.ThrowsAny<Exception>(() => new DalsaLorBackup("").RestoreDB(file));
             Assert.Equal(before, Snapshot());
+            MainWindow();
+            try
+            {
+                Assert.Contains("Database failed to restore", Cmd("panel " + file + "\nmenu Restore"));
+                Assert.Equal(new[] { "Thesis", "Essay" }, DataStore.Projects.Select(p => p.Name));
+            }
+            finally { CloseAll(); }
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using AppKit;
+using CoreGraphics;
 using CalroRo.Helpers;
 using DalsaLor.Helpers;
 using DalsaLor.Models;
@@ -85,6 +86,9 @@ namespace DalsaLor.Tests
             {
                 Cmd("click Image");
                 Assert.Contains("cboDevices = \"Stand-in Camera\" items [Stand-in Camera] selected 0", WaitFor("Stand-in Camera"));
+                Cmd("choose cboDevices 0\nchoose cboDevices 0");
+                var webcam = (NSView)typeof(ImageCaptureView).GetProperty("WebcamSubView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(NSApplication.FrontWindow.ContentViewController);
+                Assert.Single(webcam.Layer.Sublayers);
                 Cmd("choose cboCountdown 3");
                 Cmd("click Take Capture");
                 var counts = new List<string> { Field("lblCountdown") };
@@ -110,6 +114,10 @@ namespace DalsaLor.Tests
         }
 
         [Fact]
+        public void APictureShrinksToFitBothBounds() =>
+            Assert.Equal(new CGSize(400, 100), new ImageCaptureView(IntPtr.Zero).MaxResizeImage(new NSImage(new CGSize(800, 200)), 400, 400).Size);
+
+        [Fact]
         public void OcrPutsThePrintedWordsInTheTextAndSavesThem()
         {
             Seed();
@@ -130,8 +138,10 @@ namespace DalsaLor.Tests
                 foreach (var words in new[] { "The Pragmatic Programmer", "Care about your craft.", "Think about your work.", "ISBN 020161622X" })
                     Assert.Contains(words, text);
                 Cmd("choose cmbCategory Sources");
+                Cmd("type txtPublishDate 0");
                 Cmd("click Save");
                 Assert.Equal(text, Stored().Single().Data.Replace("\r", "").Replace("\n", "\\n"));
+                Assert.Null(Stored().Single().PublishDate);
             });
         }
 

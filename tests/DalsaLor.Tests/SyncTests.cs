@@ -169,14 +169,15 @@ namespace DalsaLor.Tests
             app.SetupSync(id);
             AppSync();
             var timer = typeof(SyncManager).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Static);
+            SyncManager.StartAutoSync();
             SyncManager.Stop();
-            timer.SetValue(null, null);
             bool? synced = null;
             Action<bool> didSync = ok => synced = ok;
             SyncManager.DidSync += didSync;
             try
             {
                 SyncManager.StartAutoSync();
+                Assert.True(((System.Timers.Timer)timer.GetValue(null)).Enabled);
                 var project = DatabaseHelper.Project_Add("Thesis", "11010", Guid.NewGuid().ToString());
                 DataStore.AddNewCategory("Quotes", project);
                 Assert.True(SyncManager.NeedToSync);

@@ -44,6 +44,8 @@ namespace DalsaLor.Tests
                 Assert.Equal("Starting Initial Sync.....", seen[0]);
                 Assert.Contains("Initial Sync 1 out of 2 complete...", seen);
                 Assert.Matches("^Client Changes:  0\\\\nServer Changes: 0\\\\nTotal Time: ", seen[seen.Count - 1]);
+                for (int i = 0; i < 50 && Cmd("dump").Contains("btnSync \"Sync\" disabled"); i++) Cmd("wait 100");
+                Assert.Contains("btnSync \"Sync\"\n", Cmd("dump"));       // enabled again: another sync can start
                 Cmd("close");
 
                 Open<SyncView>("SyncView");
