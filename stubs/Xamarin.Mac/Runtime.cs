@@ -1,6 +1,5 @@
 // Stand-in for Xamarin.Mac's System.nfloat (a double underneath), ObjCRuntime.Selector, CoreFoundation.DispatchQueue
 // and CoreAnimation.CALayer, written from the callers in this repository.
-using System.Collections.Generic;
 using CoreGraphics;
 using Foundation;
 
