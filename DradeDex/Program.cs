@@ -25,6 +25,7 @@ namespace DradeDex
                 //Sync Client
                 //Get Data
                 var response = sh.Sync().Result;
+                if (response == null) Environment.Exit(1);
 
                 //Write to console
                 Console.WriteLine("Done!\r\n\r\nData:");
@@ -33,6 +34,7 @@ namespace DradeDex
             }catch(Exception e)
             {
                 Console.WriteLine(e.Message);
+                Environment.Exit(1);
             }
         }
     }
